@@ -1,0 +1,122 @@
+using IDEA.Hardware.Interfaces;
+using IDEA.Settings.Manager;
+using IDEA.TestExecutive.App.Models;
+using IDEA.TestExecutive.App.Models.ScriptChanger;
+using IDEA.TestExecutive.Core.Barcode;
+using IDEA.TestExecutive.Core.Enums;
+using IDEA.TestExecutive.Core.Interfaces;
+using IDEA.TestExecutive.Interfaces.Tests;
+using IDEA.TestExecutive.App.Properties;
+using Serilog;
+using System;
+using System.Threading.Tasks;
+
+namespace IDEA.TestExecutive.App.ScriptChanger
+{
+    /// <summary>
+    /// Implementation of <see cref="IScriptChanger"/> for single nest testers.
+    /// </summary>
+    public class ScriptChangerSingleNest : ScriptChangerBase
+    {
+        #region Public Constructors
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="ScriptChangerSingleNest"/> class.
+        /// </summary>
+        public ScriptChangerSingleNest(IBarcodeService barcodeService) : base(barcodeService)
+        {
+        }
+
+        #endregion Public Constructors
+
+        #region Public Properties
+
+        /// <inheritdoc/>
+        public override TestManagerMode Type => TestManagerMode.SingleNest;
+
+        #endregion Public Properties
+
+        #region Public Methods
+
+        /// <inheritdoc/>
+        public override async Task<ScriptChangerResult> ReadBarcode(IStateMachine stateMachine,
+            ITestManagerService testManagerService, int nest)
+        {
+            ScanResult res = new ScanResult();
+            bool processing = true;
+
+            if (SettingsManager.Instance.BarcodeSettings == null)
+            {
+                throw new InvalidOperationException("Could not get serial number. Barcode settings not found.");
+            }
+
+            string oldStatus = testManagerService.GetSingleNestStatus(nest);
+            while (processing)
+            {
+                Log.Information("Reading barcode...");
+
+                res = await this.BarcodeService.ReadBarcodeAsync(0, GetBarcodeConfiguration());
+                switch (res.BarcodeResult)
+                {
+                    case BarcodeResult.MatchedUnit:
+                        processing = false;
+                        stateMachine.BarcodeAck();
+                        break;
+                    case BarcodeResult.NotAUnit:
+                    case BarcodeResult.MatchedModelNokeyopt:
+                    case BarcodeResult.NewModelUnsupported:
+                        Log.Information("BarcodeInvalid, read: {Text}", res.RawBarcode);
+                        testManagerService.SetAllNestStatus(Resource.BarcodeInvalid);
+                        await Task.Delay(1500);
+                        testManagerService.SetAllNestStatus(oldStatus);
+                        break;
+                    case BarcodeResult.NotConfiguredUnit:
+                    case BarcodeResult.NewModel:
+                        Log.Information("BarcodeChangingModel");
+                        testManagerService.SetAllNestStatus(Resource.BarcodeChangingModel);
+                        
+                        if (!await testManagerService.LoadScriptAsync(res.Script, false))
+                        {
+                            if (GetPanelConfigurationForNest(res, nest) != null)
+                            {
+                                throw new InvalidOperationException("Cannot resolve a panel because its selected model failed to load.");
+                            }
+                        }
+                        this.BarcodeService.SetLoadedScript(res.Script);
+
+                        await ConfigureTesterOnModelChanged(stateMachine, testManagerService.GetModelProvider());
+
+                        testManagerService.SetAllNestStatus(oldStatus);
+                        
+                        if (res.BarcodeResult != BarcodeResult.NewModel)
+                        {
+                            processing = false;
+                            stateMachine.BarcodeAck();
+                        }
+                        break;
+                    case BarcodeResult.ScannerNotConnected:
+                    case BarcodeResult.ScannerNotFound:
+                        Log.Error("Scanner not connected, abort sequence");
+                        processing = false;
+                        stateMachine.BarcodeAck();
+                        break;
+                    case BarcodeResult.TimeOut:
+                        Log.Error("Scanner timed out");
+                        break;
+                    case BarcodeResult.EmptyMatch:
+                        Log.Warning("Barcode Empty match");
+                        break;
+                    case BarcodeResult.PortNotOpen:
+                        Log.Warning("Barcode Idle");
+                        break;
+                    default:
+                        Log.Warning("Error code: {Error}", res.BarcodeResult);
+                        return ScriptChangerResult.CreateSingleNestScan(string.Empty, res.BarcodeResult);
+                }
+            }
+            return CreateUnitScanResult(res, testManagerService, nest);
+        }
+
+        #endregion Public Methods
+    }
+}

@@ -1,0 +1,20 @@
+using IDEA.UI.Models;
+using IDEA.UI.Wpf.Themes;
+using MahApps.Metro.IconPacks;
+
+using System.Windows;
+using System.Windows.Controls;
+
+namespace IDEA.TestExecutive.App.UserControls
+{
+    /// <summary>
+    /// Interaction logic for DeviceItemCard.xaml
+    /// </summary>
+    public partial class DeviceItemCard : UserControl
+    {
+        public DeviceItemCard()
+        {
+            InitializeComponent();
+        }
+    }
+}

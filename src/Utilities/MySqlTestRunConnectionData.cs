@@ -1,0 +1,4 @@
+namespace IDEA.TestExecutive.App.Utilities
+{
+    public record MySqlTestRunConnectionData(string ContainerName, string Username, string Password) { }
+}

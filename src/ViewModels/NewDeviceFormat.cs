@@ -1,0 +1,3 @@
+namespace IDEA.TestExecutive.App.ViewModels;
+
+public record NewDeviceFormat(string Name, bool Connected);

@@ -1,0 +1,18 @@
+using MahApps.Metro.Controls;
+
+namespace IDEA.TestExecutive.App.Views;
+
+/// <summary>
+///     Maintenance dialog window
+/// </summary>
+public partial class MaintenanceWindow
+{
+	#region Ctors
+
+	/// <summary>
+	///     Initializes <see cref="MaintenanceWindow" />.
+	/// </summary>
+	public MaintenanceWindow() { InitializeComponent(); }
+
+	#endregion
+}

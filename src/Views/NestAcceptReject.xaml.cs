@@ -1,0 +1,13 @@
+namespace IDEA.TestExecutive.App.Views
+{
+    /// <summary>
+    /// Interaction logic for NestAcceptReject.xaml
+    /// </summary>
+    public partial class NestAcceptReject : UserControl
+    {
+        public NestAcceptReject()
+        {
+            InitializeComponent();
+        }
+    }
+}
