@@ -183,6 +183,7 @@ namespace IDEA.TestExecutive.App.Properties
         public static string PrintTestPage => ResourceManager.GetString("PrintTestPage", resourceCulture);
         public static string ProductionLine => ResourceManager.GetString("ProductionLine", resourceCulture);
         public static string Ready => ResourceManager.GetString("Ready", resourceCulture);
+        public static string ReadingAtNest => ResourceManager.GetString("ReadingAtNest", resourceCulture);
         public static string RegexPattern => ResourceManager.GetString("RegexPattern", resourceCulture);
         public static string Regions => ResourceManager.GetString("Regions", resourceCulture);
         public static string ReinitSM => ResourceManager.GetString("ReinitSM", resourceCulture);

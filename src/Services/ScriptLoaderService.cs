@@ -64,6 +64,18 @@ public class ScriptLoaderService : BindableBase
 
     public TestManagerService TestManagerService { get; }
 
+    public ScriptLoaderService(TestManagerService testManagerService, BarcodeService barcodeService,
+        IScriptChangerService scriptChangerService)
+    {
+        TestManagerService = testManagerService;
+        _barcodeService = barcodeService;
+        _scriptChangerService = scriptChangerService;
+        ItemCollection = new CollectionBinder<object>();
+        OpenLoadScriptCommand = new DelegateCommand<object>(OpenLoadScript);
+        LoadScriptCommand = new DelegateCommand(LoadScript);
+        SearchCommand = new DelegateCommand(() => ItemCollection.Refresh());
+    }
+
     /// <summary>
     /// Runs as async void, so failures are caught and logged here. A selection that is not a
     /// Script, including null, only unpins and leaves the panel open. If any step throws, the later

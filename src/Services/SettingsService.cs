@@ -6,7 +6,6 @@
  * runs in its own try block, so one failure is logged and the rest still run.
  */
 using IDEA.CommonModels.Interfaces;
-using IDEA.MVVM;
 using IDEA.Settings.Interfaces;
 using IDEA.Settings.Manager;
 using Prism.Commands;

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using IDEA.CommonModels.Interfaces;
 using IDEA.CommonModels.Statistics;
+using IDEA.Settings;
+using System.IO;
+using Newtonsoft.Json;
 using Prism.Mvvm;
 
 namespace IDEA.TestExecutive.App.Services;
@@ -19,6 +22,16 @@ public class StatisticsService : BindableBase, IPanelStatisticsService, IStatist
         get => _passFailStatistics;
         set => SetProperty(ref _passFailStatistics, value);
     }
+
+    /// <summary>Locally stored test statistics: loaded from, and persisted to, a file in the app-data folder.</summary>
+    public StatisticsService() : this(statistics => File.WriteAllText(StatisticsFile, JsonConvert.SerializeObject(statistics)))
+    {
+        if (File.Exists(StatisticsFile))
+            PassFailStatistics.LoadStatistics(
+                JsonConvert.DeserializeObject<PassFailStatistics>(File.ReadAllText(StatisticsFile)) ?? new PassFailStatistics());
+    }
+
+    private static string StatisticsFile => AppDataPath.GetFilename("statistics.json");
 
     internal StatisticsService(Action<PassFailStatistics> persist)
     {

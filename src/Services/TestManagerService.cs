@@ -12,7 +12,6 @@ using IDEA.Hardware.Interfaces;
 using IDEA.Hardware.Models;
 using IDEA.Hardware.Services;
 using IDEA.Hardware.Services.Interfaces;
-using IDEA.MVVM;
 using IDEA.Settings.Database;
 using IDEA.Settings.Manager;
 using IDEA.TestExecutive.App.Properties;

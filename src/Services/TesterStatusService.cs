@@ -1,4 +1,3 @@
-using IDEA.MVVM;
 using System;
 using System.Diagnostics;
 using System.Reflection;

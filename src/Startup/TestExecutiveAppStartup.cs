@@ -4,7 +4,6 @@
  * into the app-data directory. The static Initialize builds default settings when given none.
  */
 using IDEA.Settings;
-using IDEA.Settings.Startup;
 using IDEA.TestExecutive.App.Interfaces.Startup;
 using System.IO;
 using IDEA.TestExecutive.DB.Services;

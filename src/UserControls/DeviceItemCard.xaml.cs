@@ -1,5 +1,3 @@
-using IDEA.UI.Models;
-using IDEA.UI.Wpf.Themes;
 using MahApps.Metro.IconPacks;
 
 using System.Windows;

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.IO.Ports;
 
-using IDEA.Logging;
 using IDEA.Settings.Manager;
 using IDEA.Hardware.Services;
 using IDEA.CommonModels;

@@ -14,10 +14,8 @@ using System.Text;
 using System.Windows;
 
 using IDEA.UI.Events;
-using IDEA.Logging;
 using ControlzEx.Theming;
 using IDEA.Settings.Manager;
-using IDEA.MVVM;
 using IDEA.TestExecutive.App.Services;
 using IDEA.TestExecutive.App.Models;
 using Serilog;

@@ -7,7 +7,6 @@ using Prism.Commands;
 using Prism.Navigation.Regions;
 using Serilog;
 using IDEA.TestExecutive.App.Properties;
-using IDEA.TestExecutive.Receta;
 using System;
 using System.Linq;
 using System.Threading;

@@ -16,7 +16,6 @@ using IDEA.TestExecutive.App.Services;
 using IDEA.TestExecutive.Core.Enums;
 using IDEA.TestExecutive.Tests;
 using IDEA.TestExecutive.Tests.Models;
-using IDEA.UI.Models;
 using Prism.Commands;
 using Prism.Navigation.Regions;
 using Serilog;
