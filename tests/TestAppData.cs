@@ -1,4 +1,11 @@
 using IDEA.Settings.Manager;
+using IDEA.TestExecutive.DB.Services;
+using IDEA.TestRuns.DB;
+using IDEA.TestRuns.Services;
+using Xunit;
+
+// The app's settings, devices and databases are process-wide singletons: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IDEA.TestExecutive.App.Tests;
 
@@ -25,6 +32,31 @@ public static class TestAppData
     }
 
     public static void Use() => _ = Dir;
+
+    private static bool _databases;
+
+    /// <summary>
+    ///     Points both connection strings at fresh databases of the MariaDB that .ci/run starts (127.0.0.1:3306, te/te)
+    ///     and migrates them, once per test run.
+    /// </summary>
+    public static void UseDatabases()
+    {
+        lock (Gate)
+        {
+            if (_databases)
+            {
+                return;
+            }
+            var suffix = Environment.ProcessId + "_" + DateTime.UtcNow.Ticks % 100000;
+            string Connection(string database) =>
+                $"Server=127.0.0.1;Port=3306;Database={database}_{suffix};User ID=te;Password=te;SslMode=Disabled";
+            File.WriteAllText(Path.Combine(Dir, "databases.json"),
+                $$"""{"TEDatabaseService": "{{Connection("te")}}", "{{TestRunDbContext.ConnSettingNameStr}}": "{{Connection("tr")}}"}""");
+            TEDatabaseService.ApplyPendingMigrations();
+            TestRunDatabaseService.ApplyPendingMigrations();
+            _databases = true;
+        }
+    }
 
     /// <summary>Waits until a condition holds (the code under test runs async void handlers).</summary>
     public static async Task WaitFor(Func<bool> condition, int milliseconds = 10000)

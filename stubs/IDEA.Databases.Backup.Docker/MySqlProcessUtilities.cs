@@ -1,5 +1,4 @@
 // Stand-in for the maker's MySQL backup utilities (IDEA.Databases.Backup.Docker): runs the mysqldump / mysql clients against the connection's host and port.
-using System.IO;
 using System.Diagnostics;
 using System.Text;
 using IDEA.CommonModels.Database;

@@ -1,6 +1,4 @@
 // Stand-in for the maker's AppDataPath (IDEA.Settings): the folder that holds the app's data files.
-using System.IO;
-
 namespace IDEA.Settings;
 
 public static class AppDataPath

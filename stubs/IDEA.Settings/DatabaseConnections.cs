@@ -1,5 +1,4 @@
 // Stand-in for the maker's database connection settings (IDEA.Settings.Database*): connection strings by name from databases.json.
-using System.IO;
 using System.Data.Common;
 using IDEA.CommonModels.Database;
 using IDEA.Settings.Database.Models;

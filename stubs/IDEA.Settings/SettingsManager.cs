@@ -1,5 +1,4 @@
 // Stand-in for the maker's SettingsManager (IDEA.Settings.Manager): every app setting, kept in settings.json in the app-data folder.
-using System.IO;
 using System.Reflection;
 using IDEA.CommonModels;
 using IDEA.Settings.Models;

@@ -37,8 +37,9 @@ public class ResultsBackupSettings
     public string Path { get; set; } = "";
     public int MonthInterval { get; set; } = 1;
     public bool Enabled { get; set; }
-    public string SQLDumpPath { get; set; } = "mysqldump";
-    public string SQLExePath { get; set; } = "mysql";
+    /// <summary>Paths of the mysqldump / mysql clients (empty: the ones on PATH).</summary>
+    public string SQLDumpPath { get; set; } = "";
+    public string SQLExePath { get; set; } = "";
 }
 
 public class ThemeSettings

@@ -1,5 +1,4 @@
 // Stand-in for the maker's state-machine signal list (IDEA.Settings.StateMachine): signals.json with localized descriptions.
-using System.IO;
 using System.Globalization;
 using Newtonsoft.Json.Linq;
 
