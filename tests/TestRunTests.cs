@@ -3,6 +3,7 @@ using System.Globalization;
 using IDEA.CommonModels;
 using IDEA.CommonModels.Interfaces.Tests;
 using IDEA.CommonModels.Models;
+using IDEA.CommonModels.Statistics;
 using IDEA.CommonModels.StateMachine;
 using IDEA.Hardware.Models;
 using IDEA.Hardware.Services;
@@ -25,13 +26,14 @@ using MahApps.Metro.Controls.Dialogs;
 using Microsoft.EntityFrameworkCore;
 using Prism.Dialogs;
 using Xunit;
+using static IDEA.TestExecutive.App.Tests.TestAppData;
+using static IDEA.CommonModels.StateMachine.SMBaseSignals;
 
 namespace IDEA.TestExecutive.App.Tests;
 
 [Collection("AppData")]
 public class TestRunTests
 {
-    private static readonly (uint, byte) Finished0 = ((uint)SMBaseSignals.FINISHED, 0);
     private readonly List<Methods> _methods = [];
     private readonly StatisticsService _stats;
     private readonly TestManagerService _tms;
@@ -56,15 +58,15 @@ public class TestRunTests
 
     private class Refuse(string reason) : ITestNotification
     {
-        public Task OnNestStarting(int nest, TestCancelEventArgs cancelEvent) { cancelEvent.SetCancel(reason); return Task.CompletedTask; }
-        public Task OnAllNestsStarting(TestCancelEventArgs cancelEvent) => Task.CompletedTask;
+        public Task OnNestStarting(int nest, TestCancelEventArgs e) { e.SetCancel(reason); return Task.CompletedTask; }
+        public Task OnAllNestsStarting(TestCancelEventArgs e) => Task.CompletedTask;
         public Task OnNestFinished(int nest, bool result) => Task.CompletedTask;
-        public Task OnAllNestsFinished(bool globalResult) => Task.CompletedTask;
+        public Task OnAllNestsFinished(bool result) => Task.CompletedTask;
     }
 
     public TestRunTests()
     {
-        TestAppData.UseDatabases();
+        UseDatabases();
         DeviceServiceManager.Instance.Reload();
         File.Delete(AppDataPath.GetFilename("statistics.json"));
         File.Delete(PrinterService.FilePath);
@@ -77,50 +79,47 @@ public class TestRunTests
     // Nests with their test methods, a script of the given step methods loaded, and the state machine.
     private StateMachineBase Station(TestManagerMode mode, int nests, params string[] steps)
     {
-        using (var db = new TEDatabaseService())
-        {
-            var script = new Script { Name = "run-" + Guid.NewGuid().ToString("N")[..8] };
-            script.Steps = steps.Select((method, i) => new Step { Order = i, Name = $"{method} {i}", Method = method }).ToList();
-            db.Scripts.Add(script);
-            db.SaveChanges();
-            _tms.TestManagerMode = mode;
-            _tms.CreateExplicitTestManagers(nests, _ => { var methods = new Methods(); _methods.Add(methods); return methods; });
-            Assert.True(_tms.LoadScript(script.Id));
-        }
+        var script = new Script { Name = "run", Steps = steps.Select((method, i) => new Step { Order = i, Name = method, Method = method }).ToList() };
+        using (var db = new TEDatabaseService()) { db.Scripts.Add(script); db.SaveChanges(); }
+        _tms.TestManagerMode = mode;
+        _tms.CreateExplicitTestManagers(nests, _ => { var methods = new Methods(); _methods.Add(methods); return methods; });
+        Assert.True(_tms.LoadScript(script.Id));
         return new StateMachineBase(_tms);
     }
 
-    private static List<TestRun> Rows(Guid executionId)
+    private static List<TestRun> Rows(Guid id)
     {
-        var options = new DbContextOptionsBuilder<TestRunDbContext>().UseMySQL(
-            DatabaseConnectionsManager.Instance.GetConnectionString(TestRunDbContext.ConnSettingNameStr)).Options;
-        using var context = new TestRunDbContext(options);
-        return context.TestRuns.Include(run => run.Steps).Where(run => run.ExecutionId == executionId).ToList();
+        using var context = new TestRunDbContext(new DbContextOptionsBuilder<TestRunDbContext>().UseMySQL(
+            DatabaseConnectionsManager.Instance.GetConnectionString(TestRunDbContext.ConnSettingNameStr)).Options);
+        return context.TestRuns.Include(run => run.Steps).Where(run => run.ExecutionId == id).ToList();
     }
 
     private Task Delivered(int count) =>
-        TestAppData.WaitFor(() => _stats.PassFailStatistics.Total == count && _tms.FinishedDeliveries.Count == 0 && !_tms.IsBusy);
+        WaitFor(() => _stats.PassFailStatistics.Total == count && _tms.FinishedDeliveries.Count == 0 && !_tms.IsBusy);
 
-    private static string Printed() => File.Exists(PrinterService.FilePath) ? File.ReadAllText(PrinterService.FilePath) : "";
+    private static (uint, byte) Sig(SMBaseSignals signal, byte nest = 0) => ((uint)signal, nest);
 
-    private static int Count(string text, string part) => text.Split(part).Length - 1;
+    private void Start(byte nest) => _device.FeedSignal((uint)START, nest);
+
+    // How often the printer printed the text.
+    private static int Printed(string text) => File.Exists(PrinterService.FilePath) ? File.ReadAllText(PrinterService.FilePath).Split(text).Length - 1 : 0;
 
     [Fact]
     public async Task Start_frame_runs_one_nest_and_delivers_its_result()
     {
         SettingsManager.Instance.TestRunPrintMode = TestRunPrintMode.Any;
         Station(TestManagerMode.SingleNestDefault, 2, "Pass", "Pass");
-        _device.FeedSignal((uint)SMBaseSignals.START, 1);
+        Start(1);
         await Delivered(1);
-        await TestAppData.WaitFor(() => _device.SentSignals.Count == 2);
+        await WaitFor(() => _device.SentSignals.Count == 2);
 
-        Assert.Equal([((uint)SMBaseSignals.FINISHED, 1), ((uint)SMBaseSignals.PASS, 1)], _device.SentSignals);
+        Assert.Equal([Sig(FINISHED, 1), Sig(PASS, 1)], _device.SentSignals);
         Assert.Null(_tms.TestManagers[0].LastRun);
         var row = Assert.Single(Rows(_tms.TestManagers[1].LastRun!.ExecutionId));
         Assert.True(row.Passed);
         Assert.Equal(2, row.Steps.Count);
         Assert.Equal(1, _stats.PassFailStatistics.Passed);
-        Assert.Equal(1, Count(Printed(), "Result: PASS"));
+        Assert.Equal(1, Printed("Result: PASS"));
         Assert.Equal([(0, ChromaPresetType.Running, 1), (0, ChromaPresetType.Passed, 1)], _lights.Themes);
     }
 
@@ -129,17 +128,17 @@ public class TestRunTests
     {
         SettingsManager.Instance.TestRunPrintMode = TestRunPrintMode.OnlyFail;
         Station(TestManagerMode.MultipleNest, 2, "Measure");
-        _device.FeedSignal((uint)SMBaseSignals.START, 0);
+        Start(0);
         await Delivered(2);
-        await TestAppData.WaitFor(() => _device.SentSignals.Count == 2);
+        await WaitFor(() => _device.SentSignals.Count == 2);
 
-        Assert.Equal([Finished0, ((uint)SMBaseSignals.FAIL, 0)], _device.SentSignals);
+        Assert.Equal([Sig(FINISHED), Sig(FAIL)], _device.SentSignals);
         Assert.Equal([(0, ChromaPresetType.Running, -1), (0, ChromaPresetType.Failed, -1)], _lights.Themes);
         Assert.True(Assert.Single(Rows(_tms.TestManagers[0].LastRun!.ExecutionId)).Passed);
         var failed = Assert.Single(Rows(_tms.TestManagers[1].LastRun!.ExecutionId));
         Assert.Equal("out of range", Assert.Single(failed.Steps).Message);
         Assert.Equal((1, 1), (_stats.PassFailStatistics.Passed, _stats.PassFailStatistics.Failed));
-        Assert.Equal((1, 0), (Count(Printed(), "Result: FAIL"), Count(Printed(), "Result: PASS")));
+        Assert.Equal((1, 0), (Printed("Result: FAIL"), Printed("Result: PASS")));
     }
 
     [Fact]
@@ -147,11 +146,11 @@ public class TestRunTests
     {
         Station(TestManagerMode.SingleNestDefault, 1, "Pass");
         _tms.AddNotification(new Refuse("Door open"));
-        _device.FeedSignal((uint)SMBaseSignals.START, 0);
-        await TestAppData.WaitFor(() => _tms.GetSingleNestStatus(0) == "Door open");
-        await TestAppData.WaitFor(() => _device.SentSignals.Count == 2);
+        Start(0);
+        await WaitFor(() => _tms.GetSingleNestStatus(0) == "Door open");
+        await WaitFor(() => _device.SentSignals.Count == 2);
 
-        Assert.Equal([Finished0, ((uint)SMBaseSignals.FAIL, 0)], _device.SentSignals);
+        Assert.Equal([Sig(FINISHED), Sig(FAIL)], _device.SentSignals);
         Assert.Equal("Initializing", _tms.GetSingleNestStatus(0));
         Assert.Equal(0, _methods[0].Calls);
         Assert.Null(_tms.TestManagers[0].LastRun);
@@ -167,7 +166,7 @@ public class TestRunTests
         async Task Run(ScriptOperation operation, ScriptRunnerStatus status, int calls)
         {
             nest.RunScriptCommand.Execute(operation);
-            await TestAppData.WaitFor(() => !_tms.IsBusy);
+            await WaitFor(() => !_tms.IsBusy);
             Assert.Equal((status, calls), (manager.Status, _methods[0].Calls));
         }
 
@@ -196,14 +195,14 @@ public class TestRunTests
         File.WriteAllText(DatabaseConnectionsManager.FilePath, databases.Replace("Port=3306", "Port=1"));
         try
         {
-            _device.FeedSignal((uint)SMBaseSignals.START, 0);
-            await TestAppData.WaitFor(() => _tms.GlobalStatus?.StartsWith("Finished test delivery requires attention") == true && !_tms.IsBusy);
+            Start(0);
+            await WaitFor(() => _tms.GlobalStatus?.StartsWith("Finished test delivery requires attention") == true && !_tms.IsBusy);
         }
         finally { File.WriteAllText(DatabaseConnectionsManager.FilePath, databases); }
 
         Assert.True(_tms.HasUnresolvedFinishedTests);
         Assert.False(Assert.Single(_tms.FinishedDeliveries).Committed);
-        Assert.Equal((0, ""), (_stats.PassFailStatistics.Total, Printed()));
+        Assert.Equal((0, 0), (_stats.PassFailStatistics.Total, Printed("Result")));
         var closing = new CancelEventArgs();
         results.OnClosing(closing);
         Assert.True(closing.Cancel);
@@ -213,7 +212,7 @@ public class TestRunTests
         await results.RetryAsync();
         Assert.False(_tms.HasUnresolvedFinishedTests);
         Assert.Single(Rows(_tms.TestManagers[0].LastRun!.ExecutionId));
-        Assert.Equal((1, 1), (_stats.PassFailStatistics.Passed, Count(Printed(), "Result: PASS")));
+        Assert.Equal((1, 1), (_stats.PassFailStatistics.Passed, Printed("Result: PASS")));
         closing = new CancelEventArgs();
         results.OnClosing(closing);
         Assert.False(closing.Cancel);
@@ -221,7 +220,7 @@ public class TestRunTests
     }
 
     [Fact]
-    public async Task A_failed_print_is_resolved_by_the_operator_without_recommitting_or_recounting()
+    public async Task A_failed_print_is_resolved_by_the_operator_and_printed_again_without_recounting()
     {
         SettingsManager.Instance.TestRunPrintMode = TestRunPrintMode.Any;
         Station(TestManagerMode.SingleNestDefault, 1, "Pass");
@@ -229,7 +228,7 @@ public class TestRunTests
         try
         {
             await _tms.StartNestAsync(0, null);
-            await TestAppData.WaitFor(() => _tms.FinishedDeliveries.SingleOrDefault()?.Error is not null);
+            await WaitFor(() => _tms.FinishedDeliveries.SingleOrDefault()?.Error is not null);
         }
         finally { Directory.Delete(PrinterService.FilePath); }
         var delivery = _tms.FinishedDeliveries.Single();
@@ -240,7 +239,7 @@ public class TestRunTests
         Assert.Equal(Properties.Resource.PanelReportTitle, title);
         Assert.False(_tms.HasUnresolvedFinishedTests);
         Assert.Single(Rows(_tms.TestManagers[0].LastRun!.ExecutionId));
-        Assert.Equal((1, 1), (_stats.PassFailStatistics.Total, Count(Printed(), "Result: PASS")));
+        Assert.Equal((1, 1), (_stats.PassFailStatistics.Total, Printed("Result: PASS")));
     }
 
     [Fact]
@@ -267,8 +266,8 @@ public class TestRunTests
         var manager = _tms.TestManagers[1];
         manager.SerialCode = "SN1";
         manager.SetStatusAndProgress(ScriptRunnerStatus.Paused, 50);
-        foreach (var signal in new uint[] { 0x0200, (uint)SMBaseSignals.INSERTED, (uint)SMBaseSignals.READ_BARCODE,
-                     (uint)SMBaseSignals.CLEAN, (uint)SMBaseSignals.REMOVED })
+        foreach (var signal in new uint[] { 0x0200, (uint)INSERTED, (uint)READ_BARCODE,
+                     (uint)CLEAN, (uint)REMOVED })
             _device.FeedSignal(signal, 1);
         Assert.Equal(["custom 1 100", "unknown 1 200", "inserted 1", "barcode 1", "clean", "removed 1"], events);
         Assert.Equal(("", ScriptRunnerStatus.Ready, 0), (manager.SerialCode, manager.Status, manager.Progress));
@@ -282,15 +281,16 @@ public class TestRunTests
     [Fact]
     public void Statistics_are_stored_count_panel_units_once_and_clear_after_yes()
     {
+        static PassFailStatistics Stored() => new StatisticsService().PassFailStatistics;
         _stats.IncreaseCount(true);
         _stats.IncreaseCount(false);
-        Assert.Equal((1, 1), (new StatisticsService().PassFailStatistics.Passed, new StatisticsService().PassFailStatistics.Failed));
+        Assert.Equal((1, 1), (Stored().Passed, Stored().Failed));
 
         var execution = Guid.NewGuid();
         _stats.IncreasePanelCount(execution, 0, true);
         _stats.IncreasePanelCount(execution, 0, true);
         Assert.Throws<InvalidOperationException>(() => _stats.IncreasePanelCount(execution, 0, false));
-        Assert.Equal(3, new StatisticsService().PassFailStatistics.Total);
+        Assert.Equal(3, Stored().Total);
 
         var answer = MessageDialogResult.Negative;
         var view = new StatisticsViewModel(_stats, new LoginService());
@@ -298,12 +298,12 @@ public class TestRunTests
         try
         {
             view.ClearStatisticsCommand.Execute();
-            Assert.Equal(3, new StatisticsService().PassFailStatistics.Total);
+            Assert.Equal(3, Stored().Total);
             answer = MessageDialogResult.Affirmative;
             view.ClearStatisticsCommand.Execute();
         }
         finally { DialogCoordinator.MessageHandler = null; }
-        Assert.Equal(0, new StatisticsService().PassFailStatistics.Total);
+        Assert.Equal(0, Stored().Total);
     }
 
     [Fact]
@@ -311,16 +311,16 @@ public class TestRunTests
     {
         Station(TestManagerMode.SingleNestDefault, 1, "Decide");
         var service = new AcceptRejectService();
-        var manager = _tms.TestManagers[0];
-        manager.AddOrReplaceService(service);
-        foreach (var accept in new[] { true, false })
+        _tms.TestManagers[0].AddOrReplaceService(service);
+        foreach (var answer in new[] { service.AcceptCommand, service.RejectCommand })
         {
-            var run = _tms.ScriptCommand(0, ScriptOperation.Start);
-            await TestAppData.WaitFor(() => service.Enabled);
-            (accept ? service.AcceptCommand : service.RejectCommand).Execute();
-            await run;
-            Assert.Equal(accept, manager.LastRun!.Passed);
+            int sent = _device.SentSignals.Count;
+            Start(0);
+            await WaitFor(() => service.Enabled);
+            answer.Execute();
+            await WaitFor(() => _device.SentSignals.Count == sent + 2 && !_tms.IsBusy);
             Assert.False(service.Enabled);
         }
+        Assert.Equal([Sig(FINISHED), Sig(PASS), Sig(FINISHED), Sig(FAIL)], _device.SentSignals);
     }
 }
