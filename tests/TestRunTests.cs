@@ -116,10 +116,8 @@ public class TestRunTests
         Assert.Equal([Sig(FINISHED, 1), Sig(PASS, 1)], _device.SentSignals);
         Assert.Null(_tms.TestManagers[0].LastRun);
         var row = Assert.Single(Rows(_tms.TestManagers[1].LastRun!.ExecutionId));
-        Assert.True(row.Passed);
-        Assert.Equal(2, row.Steps.Count);
-        Assert.Equal(1, _stats.PassFailStatistics.Passed);
-        Assert.Equal(1, Printed("Result: PASS"));
+        Assert.Equal((true, 2), (row.Passed, row.Steps.Count));
+        Assert.Equal((1, 1), (_stats.PassFailStatistics.Passed, Printed("Result: PASS")));
         Assert.Equal([(0, ChromaPresetType.Running, 1), (0, ChromaPresetType.Passed, 1)], _lights.Themes);
     }
 
@@ -152,8 +150,7 @@ public class TestRunTests
 
         Assert.Equal([Sig(FINISHED), Sig(FAIL)], _device.SentSignals);
         Assert.Equal("Initializing", _tms.GetSingleNestStatus(0));
-        Assert.Equal(0, _methods[0].Calls);
-        Assert.Null(_tms.TestManagers[0].LastRun);
+        Assert.Equal((0, null), (_methods[0].Calls, _tms.TestManagers[0].LastRun));
     }
 
     [Fact]
@@ -246,10 +243,11 @@ public class TestRunTests
     public void Signals_set_localized_status_raise_events_and_reach_device_memory()
     {
         string signals = AppDataPath.GetFilename("signals.json");
+        string? kept = File.Exists(signals) ? File.ReadAllText(signals) : null;
         File.WriteAllText(signals, """[{"Id": "0x0100", "en-US": "Door open", "de-DE": "Tür offen"}]""");
         StateMachineBase machine;
         try { machine = Station(TestManagerMode.SingleNestDefault, 2, "Pass"); }
-        finally { File.Delete(signals); }
+        finally { if (kept is null) File.Delete(signals); else File.WriteAllText(signals, kept); }
         var events = new List<string>();
         machine.EventUnknownSignal += (_, nest, signal) => events.Add($"unknown {nest} {signal:X}");
         machine.EventCustomSignal += (_, nest, signal) => events.Add($"custom {nest} {signal:X}");
@@ -266,8 +264,7 @@ public class TestRunTests
         var manager = _tms.TestManagers[1];
         manager.SerialCode = "SN1";
         manager.SetStatusAndProgress(ScriptRunnerStatus.Paused, 50);
-        foreach (var signal in new uint[] { 0x0200, (uint)INSERTED, (uint)READ_BARCODE,
-                     (uint)CLEAN, (uint)REMOVED })
+        foreach (var signal in new uint[] { 0x0200, (uint)INSERTED, (uint)READ_BARCODE, (uint)CLEAN, (uint)REMOVED })
             _device.FeedSignal(signal, 1);
         Assert.Equal(["custom 1 100", "unknown 1 200", "inserted 1", "barcode 1", "clean", "removed 1"], events);
         Assert.Equal(("", ScriptRunnerStatus.Ready, 0), (manager.SerialCode, manager.Status, manager.Progress));
