@@ -162,7 +162,7 @@ namespace IDEA.TestExecutive.App.Services
         {
             foreach (var manager in managers)
             {
-                if (manager.Status == ScriptRunnerStatus.RUNNING)
+                if (manager.Status == ScriptRunnerStatus.Running)
                 {
                     manager.Pause();
                 }
@@ -173,7 +173,7 @@ namespace IDEA.TestExecutive.App.Services
         {
             foreach (var manager in managers)
             {
-                if (manager.Status == ScriptRunnerStatus.PAUSING)
+                if (manager.Status == ScriptRunnerStatus.Paused)
                 {
                     manager.Continue();
                 }

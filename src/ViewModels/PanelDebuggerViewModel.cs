@@ -144,7 +144,7 @@ public sealed class PanelDebuggerViewModel : BindableBase, IDisposable
         }
         if (!CanPlayDebug) return;
         if (_manager!.Status == ScriptRunnerStatus.Paused)
-            await _service.ScriptCommand(_manager.Nest, ScriptOperation.Continue);
+            await _service.ScriptCommand(_manager.Nest, ScriptOperation.Start);
         else await _service.RunPanelDebugAsync(_manager.Nest, UnitCount, null);
     }
 

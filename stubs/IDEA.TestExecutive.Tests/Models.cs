@@ -6,14 +6,11 @@ using IDEA.TestExecutive.DB;
 
 namespace IDEA.TestExecutive.Tests.Models;
 
-// RUNNING and PAUSING are older spellings of the same states.
 public enum ScriptRunnerStatus
 {
     Ready,
     Running,
-    Paused,
-    RUNNING = Running,
-    PAUSING = Paused
+    Paused
 }
 
 // Property-change notification; posted through Context when one is set and it is not the current one.

@@ -1,0 +1,178 @@
+using IDEA.CommonModels;
+using IDEA.CommonModels.StateMachine;
+using IDEA.CommonModels.Statistics;
+using IDEA.CommonModels.TestRuns.Panel;
+using IDEA.Hardware.Devices;
+using IDEA.Hardware.Services;
+using IDEA.Hardware.StateMachine;
+using IDEA.Settings.Database;
+using IDEA.Settings.Manager;
+using IDEA.TestExecutive.App.Modularity;
+using IDEA.TestExecutive.App.ScriptChanger;
+using IDEA.TestExecutive.App.Services;
+using IDEA.TestExecutive.App.ViewModels;
+using IDEA.TestExecutive.Core.Barcode;
+using IDEA.TestExecutive.Core.Enums;
+using IDEA.TestExecutive.Core.Services;
+using IDEA.TestExecutive.DB;
+using IDEA.TestExecutive.DB.Services;
+using IDEA.TestExecutive.Tests;
+using IDEA.TestExecutive.Tests.Models;
+using IDEA.TestRuns.DB;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace IDEA.TestExecutive.App.Tests;
+
+public class PanelTests
+{
+    // Step "Hold" waits for Gate; "Measure" fails the virtual nest FailUnit.
+    public class Methods : TestMethodsBase
+    {
+        public static readonly ManualResetEventSlim Gate = new(true);
+        public static int Entered, FailUnit = -1;
+
+        public bool Hold()
+        {
+            Interlocked.Increment(ref Entered);
+            return Gate.Wait(10000);
+        }
+
+        public bool Measure() => Manager!.Panel?.CurrentGroupKey != $"full/{FailUnit}";
+    }
+
+    // The service's own commit, failing once after the rows were stored when asked.
+    private sealed class Station() : TestManagerService(new PrinterService(), new StatisticsService())
+    {
+        public int LostCommits;
+
+        protected override async Task<PanelCommitResult> CommitPanelAsync(PanelUpload upload, CancellationToken token)
+        {
+            var result = await base.CommitPanelAsync(upload, token);
+            return LostCommits-- > 0 ? throw new TimeoutException("connection lost") : result;
+        }
+
+        public PassFailStatistics Counts => ((StatisticsService)StatisticsService).PassFailStatistics;
+    }
+
+    private Station _station = null!;
+    private StateMachineDevice _device = null!;
+
+    private Station Create(int units, bool topology = true, bool configure = true)
+    {
+        TestAppData.UseDatabases();
+        DeviceServiceManager.Instance.Reload();
+        Methods.Gate.Set();
+        Methods.Entered = 0;
+        Methods.FailUnit = -1;
+        SettingsManager.Instance.SetSection(PanelScanConfiguration.SectionKey, !topology ? null : new JObject
+        {
+            ["version"] = "1", ["unitCount"] = units, ["serialInterval"] = 1,
+            ["assignments"] = new JArray(Enumerable.Range(0, units).Select(unit => new JObject { ["nest"] = unit % 2, ["unitIndex"] = unit }))
+        });
+        SettingsManager.Instance.TestRunPrintMode = TestRunPrintMode.Any;
+        File.Delete(PrinterService.FilePath);
+        _station = new Station();
+        ((StatisticsService)_station.StatisticsService).ClearStatistics();
+        _station.CreateExplicitTestManagers(2, _ => new Methods());
+        var script = new Script
+        {
+            Name = "P" + Guid.NewGuid().ToString("N")[..8],
+            Steps = [new Step { Order = 0, Name = "Hold", Method = "Hold" }, new Step { Order = 1, Name = "Measure", Method = "Measure" }]
+        };
+        using (var database = new TEDatabaseService())
+        {
+            database.Scripts.Add(script);
+            database.SaveChanges();
+        }
+        Assert.True(_station.LoadScript(script.Id));
+        if (configure) _station.ConfigurePanelExecution(manager => manager.CreateFullScriptPanelPlan(), PanelReportPolicy.PerUnit);
+        _device = (StateMachineDevice)new StateMachineBase(_station).Device!;
+        return _station;
+    }
+
+    private TestManager Nest(int nest) => _station.TestManagers[nest];
+
+    private static List<(int Unit, string Serial)> Stored(Guid executionId)
+    {
+        using var context = new TestRunDbContext(new DbContextOptionsBuilder<TestRunDbContext>()
+            .UseMySQL(DatabaseConnectionsManager.Instance.GetConnectionString(TestRunDbContext.ConnSettingNameStr)).Options);
+        return context.TestRuns.Where(run => run.ExecutionId == executionId).OrderBy(run => run.UnitIndex)
+            .Select(run => new { run.UnitIndex, run.Serial }).AsEnumerable().Select(run => (run.UnitIndex, run.Serial)).ToList();
+    }
+
+    private uint[] Sent() => _device.SentSignals.Select(signal => signal.Signal).ToArray();
+
+    private void Start() => _device.FeedSignal((uint)SMBaseSignals.START);
+
+    private Task Finished(int count = 1) =>
+        TestAppData.WaitFor(() => Sent().Count(signal => signal == (uint)SMBaseSignals.FINISHED) >= count);
+
+    private static int Printed() =>
+        File.Exists(PrinterService.FilePath) ? File.ReadAllText(PrinterService.FilePath).Split("Result:").Length - 1 : 0;
+
+    [Fact]
+    public async Task Start_runs_one_panel_over_both_nests_stores_counts_and_prints_each_unit_once()
+    {
+        var station = Create(4);
+        Methods.FailUnit = 2;
+        Start();
+        await Finished();
+        await TestAppData.WaitFor(() => !station.HasUnresolvedPanels && station.Counts.Total == 4);
+        var execution = Nest(0).LastPanelResult!.ExecutionId;
+        Assert.Equal(execution, Nest(1).LastPanelResult!.ExecutionId);
+        Assert.Equal([0, 1, 2, 3], Stored(execution).Select(unit => unit.Unit));
+        Assert.Equal((3, 1), (station.Counts.Passed, station.Counts.Failed));
+        Assert.Equal(4, Printed());
+        Assert.Equal([(uint)SMBaseSignals.FINISHED, (uint)SMBaseSignals.FAIL], Sent());
+    }
+
+    [Fact]
+    public async Task Pause_and_resume_reach_both_contributors_and_cancel_stops_both()
+    {
+        var station = Create(4);
+        Methods.Gate.Reset();
+        Start();
+        await TestAppData.WaitFor(() => Methods.Entered == 2);
+        station.PausePanel(0);
+        Methods.Gate.Set();
+        await TestAppData.WaitFor(() => Nest(0).Status == ScriptRunnerStatus.Paused && Nest(1).Status == ScriptRunnerStatus.Paused);
+        await station.ScriptCommand(1, ScriptOperation.Start);
+        await Finished();
+        Assert.Equal((uint)SMBaseSignals.PASS, Sent()[^1]);
+
+        Methods.Gate.Reset();
+        Methods.Entered = 0;
+        Start();
+        await TestAppData.WaitFor(() => Methods.Entered == 2);
+        await station.ScriptCommand(0, ScriptOperation.Cancel);
+        Methods.Gate.Set();
+        await Finished(2);
+        Assert.Equal((uint)SMBaseSignals.FAIL, Sent()[^1]);
+        Assert.True(Nest(0).LastPanelResult!.Cancelled && Nest(1).LastPanelResult!.Cancelled);
+        var run = station.PanelExecutions.Single();
+        Assert.Empty(Stored(run.Scan.ExecutionId));
+        Assert.Equal(4, station.Counts.Total);
+        station.DiscardPanel(run.Scan.ExecutionId);
+        Assert.False(station.HasUnresolvedPanels);
+    }
+
+    [Fact]
+    public async Task A_lost_commit_is_retried_without_double_counting_and_cannot_be_discarded()
+    {
+        var station = Create(2);
+        station.LostCommits = 1;
+        Start();
+        await Finished();
+        await TestAppData.WaitFor(() => station.PanelExecutions.SingleOrDefault()?.Delivery?.Error is not null);
+        var execution = station.PanelExecutions.Single().Scan.ExecutionId;
+        Assert.Throws<InvalidOperationException>(() => station.DiscardPanel(execution));
+        Assert.Equal(0, station.Counts.Total);
+        await station.RetryPanelAsync(execution);
+        Assert.False(station.HasUnresolvedPanels);
+        Assert.Equal([0, 1], Stored(execution).Select(unit => unit.Unit));
+        Assert.Equal(2, station.Counts.Total);
+        Assert.Equal(2, Printed());
+    }
+}
