@@ -175,4 +175,28 @@ public class PanelTests
         Assert.Equal(2, station.Counts.Total);
         Assert.Equal(2, Printed());
     }
+
+    [Fact]
+    public async Task A_scanned_panel_is_published_runs_with_its_serials_and_is_not_run_twice()
+    {
+        var station = Create(4);
+        SettingsManager.Instance.BarcodeSettings.ParsersDic = new() { ["unit"] = @"^(?<model>\w+):(?<serial>\w+)$" };
+        var changer = new ScriptChangerService(station, new ScriptChangerSingleNest(new BarcodeService()), new StateMachineBase(station));
+        changer.SetCurrentScript(station.LoadedScript);
+        DeviceServiceManager.Instance.GetDevices<ScannerDevice>()[0].Feed(station.LoadedScript.Name + ":SN0007");
+        _device.FeedSignal((uint)SMBaseSignals.READ_BARCODE);
+        await TestAppData.WaitFor(() => changer.PanelScans.GetAssigned(1) is not null);
+        var scan = changer.PanelScans.GetAssigned(0)!;
+        Assert.Same(scan, changer.PanelScans.GetAssigned(1));
+        Start();
+        await Finished();
+        await TestAppData.WaitFor(() => !station.HasUnresolvedPanels && station.Counts.Total == 4);
+        Assert.Equal(["SN0007", "SN0008", "SN0009", "SN0010"], Stored(scan.ExecutionId).Select(unit => unit.Serial));
+
+        Start();
+        await Finished(2);
+        Assert.Contains("rescan", station.GlobalStatus);
+        Assert.Equal((uint)SMBaseSignals.FAIL, Sent()[^1]);
+        Assert.Equal(4, station.Counts.Total);
+    }
 }
