@@ -7,7 +7,6 @@ using IDEA.Hardware.Services;
 using IDEA.Hardware.StateMachine;
 using IDEA.Settings.Database;
 using IDEA.Settings.Manager;
-using IDEA.TestExecutive.App.Modularity;
 using IDEA.TestExecutive.App.ScriptChanger;
 using IDEA.TestExecutive.App.Services;
 using IDEA.TestExecutive.App.ViewModels;
@@ -21,6 +20,10 @@ using IDEA.TestExecutive.Tests.Models;
 using IDEA.TestRuns.DB;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
+using Prism.Dialogs;
+using Prism.Ioc;
+using Prism.Navigation;
+using Prism.Navigation.Regions;
 using Xunit;
 
 namespace IDEA.TestExecutive.App.Tests;
@@ -198,5 +201,109 @@ public class PanelTests
         Assert.Contains("rescan", station.GlobalStatus);
         Assert.Equal((uint)SMBaseSignals.FAIL, Sent()[^1]);
         Assert.Equal(4, station.Counts.Total);
+    }
+
+    [Fact]
+    public async Task Play_runs_a_serial_free_debug_panel_and_resumes_it_at_breakpoints_stored_but_not_counted_or_printed()
+    {
+        var station = Create(2, topology: false);
+        Nest(0).ScriptToRun.Steps[1].HasBreakpoint = true;
+        var debugger = new PanelDebuggerViewModel(station, new SynchronizationContext());
+        debugger.Bind(Nest(0));
+        debugger.UnitCount = 2;
+        Assert.True(debugger.CanPlayDebug && debugger.CanEditCount);
+        Assert.False(debugger.CanStop || debugger.CanPause);
+        var run = debugger.PlayPanelAsync();
+        for (var unit = 0; unit < 2; unit++)
+        {
+            await TestAppData.WaitFor(() => Nest(0).Status == ScriptRunnerStatus.Paused && Nest(0).Panel?.CurrentGroupKey == $"full/{unit}");
+            debugger.Refresh();
+            Assert.True(debugger.CanPlayDebug && debugger.CanStop && debugger.CanRun);
+            Assert.False(debugger.CanEditCount || debugger.CanLaunchDebug || debugger.CanPause);
+            await debugger.PlayPanelAsync();
+        }
+        await run;
+        var result = Nest(0).LastPanelResult!;
+        Assert.True(result.IsDebugExecution && result.Passed);
+        Assert.All(result.VirtualNests, unit => Assert.Null(unit.SerialCode));
+        await TestAppData.WaitFor(() => !station.HasUnresolvedFinishedTests);
+        Assert.Equal([0, 1], Stored(result.ExecutionId).Select(unit => unit.Unit));
+        Assert.Equal((0, 0), (station.Counts.Total, Printed()));
+    }
+
+    [Fact]
+    public async Task Debug_counts_and_serials_are_checked_and_targets_list_the_units_of_the_nest()
+    {
+        var station = Create(4);
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => station.RunPanelDebugAsync(0, 0));
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => station.RunPanelDebugAsync(0, 1025));
+        await Assert.ThrowsAsync<ArgumentException>(() => station.RunPanelDebugAsync(0, 4, ["A"]));
+        await Assert.ThrowsAsync<ArgumentException>(() => station.RunPanelDebugAsync(0, 3));
+        Assert.False(station.IsBusy);
+        Assert.Equal([0, 2], station.GetPanelDebugTargets(0, 4).Select(target => target.UnitIndex));
+        Assert.Equal([1, 3], station.GetPanelDebugTargets(1, 4).Select(target => target.UnitIndex));
+    }
+
+    [Fact]
+    public async Task A_selected_VirtualNest_starts_paused_steps_and_plays_only_with_debug_access()
+    {
+        var station = Create(4);
+        var debugger = new PanelDebuggerViewModel(station, new SynchronizationContext());
+        debugger.Bind(Nest(0));
+        debugger.UnitCount = 4;
+        debugger.SelectedTarget = debugger.Targets[1];
+        Assert.True(debugger.CanDebugSelected);
+        Assert.False(debugger.CanStepSelected);
+        var run = debugger.DebugSelectedAsync();
+        await TestAppData.WaitFor(() => Nest(0).Status == ScriptRunnerStatus.Paused);
+        debugger.Refresh();
+        Assert.StartsWith("0: Hold", debugger.SelectedInstruction);
+        Assert.True(debugger.CanStepSelected);
+        Assert.False(debugger.CanDebugSelected);
+        debugger.ControlSelected(ScriptOperation.StepOver);
+        await TestAppData.WaitFor(() => Nest(0).Status == ScriptRunnerStatus.Paused && Nest(0).SelectedDebugInstruction.StartsWith("1: Measure"));
+        debugger.Refresh();
+        await debugger.PlayPanelAsync();
+        await run;
+        var unit = Assert.Single(Nest(0).LastPanelResult!.VirtualNests);
+        Assert.Equal((2, true), (unit.UnitIndex, unit.Passed));
+
+        station.SelectedDebugAccess = () => false;
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => station.RunSelectedPanelDebugAsync(debugger.Targets[0], 4));
+    }
+
+    private sealed class Host : IDialogHost
+    {
+        public readonly List<OpenDialog> Shown = [];
+        public void Show(OpenDialog dialog) => Shown.Add(dialog);
+    }
+
+    [Fact]
+    public void Debug_options_open_once_with_the_nest_and_recovery_and_close_on_navigating_away()
+    {
+        var station = Create(1, topology: false);
+        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+        var container = new SimpleContainer();
+        ContainerLocator.SetContainerExtension(container);
+        // What TestManagerUIModule's RegisterDialog records (its view is WPF).
+        container.RegisterInstance(typeof(DialogRegistration), new DialogRegistration(typeof(object), typeof(NestDebugOptionsViewModel)),
+            NestDebugOptionsViewModel.DialogName);
+        var host = new Host();
+        container.RegisterInstance(typeof(IDialogService), new DialogService(container, host));
+        var nest = new TesterAsyncNestViewModel(station, new LoginService(), new AcceptRejectService());
+        nest.OnNavigatedTo(new NavigationContext("Nest", "TesterAsyncNest", new NavigationParameters { { "Context", 0 } }));
+        var recovery = new PanelResultsViewModel(station, (_, _) => ButtonResult.Yes, (_, _) => { });
+        nest.OpenDebugOptionsCommand.Execute(recovery);
+        nest.OpenDebugOptionsCommand.Execute(recovery);
+        var options = (NestDebugOptionsViewModel)Assert.Single(host.Shown).ViewModel;
+        Assert.Same(nest, options.Nest);
+        Assert.Same(recovery, options.Recovery);
+        Assert.False(nest.OpenDebugOptionsCommand.CanExecute(recovery));
+        nest.OnNavigatedFrom(new NavigationContext("Nest", "Other", null));
+        Assert.True(host.Shown[0].IsClosed);
+        Assert.Null(options.Nest);
+        Assert.True(nest.OpenDebugOptionsCommand.CanExecute(recovery));
+        ContainerLocator.ResetContainer();
+        SynchronizationContext.SetSynchronizationContext(null);
     }
 }
