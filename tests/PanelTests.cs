@@ -60,6 +60,7 @@ public class PanelTests
     }
 
     private Station _station = null!;
+    private StateMachineBase _stateMachine = null!;
     private StateMachineDevice _device = null!;
 
     private Station Create(int units, bool topology = true, bool configure = true)
@@ -91,7 +92,8 @@ public class PanelTests
         }
         Assert.True(_station.LoadScript(script.Id));
         if (configure) _station.ConfigurePanelExecution(manager => manager.CreateFullScriptPanelPlan(), PanelReportPolicy.PerUnit);
-        _device = (StateMachineDevice)new StateMachineBase(_station).Device!;
+        _stateMachine = new StateMachineBase(_station);
+        _device = (StateMachineDevice)_stateMachine.Device!;
         return _station;
     }
 
@@ -180,25 +182,31 @@ public class PanelTests
     }
 
     [Fact]
-    public async Task A_scanned_panel_is_published_runs_with_its_serials_and_is_not_run_twice()
+    public async Task A_scanned_panel_is_needed_published_runs_with_its_serials_and_is_not_run_twice()
     {
         var station = Create(4);
         SettingsManager.Instance.BarcodeSettings.ParsersDic = new() { ["unit"] = @"^(?<model>\w+):(?<serial>\w+)$" };
-        var changer = new ScriptChangerService(station, new ScriptChangerSingleNest(new BarcodeService()), new StateMachineBase(station));
+        var changer = new ScriptChangerService(station, new ScriptChangerSingleNest(new BarcodeService()), _stateMachine);
         changer.SetCurrentScript(station.LoadedScript);
+        station.SetSingleNestSerialCode(0, "SN1");
+        Start();
+        await Finished();
+        Assert.Contains("panel scan must be assigned", station.GlobalStatus);
+        Assert.Equal((uint)SMBaseSignals.FAIL, Sent()[^1]);
+        Assert.Null(Nest(0).LastPanelResult);
         DeviceServiceManager.Instance.GetDevices<ScannerDevice>()[0].Feed(station.LoadedScript.Name + ":SN0007");
         _device.FeedSignal((uint)SMBaseSignals.READ_BARCODE);
         await TestAppData.WaitFor(() => changer.PanelScans.GetAssigned(1) is not null);
         var scan = changer.PanelScans.GetAssigned(0)!;
         Assert.Same(scan, changer.PanelScans.GetAssigned(1));
         Start();
-        await Finished();
+        await Finished(2);
         await TestAppData.WaitFor(() => !station.HasUnresolvedPanels && station.Counts.Total == 4);
         Assert.Equal(["SN0007", "SN0008", "SN0009", "SN0010"], Stored(scan.ExecutionId).Select(unit => unit.Serial));
 
         Start();
-        await Finished(2);
-        Assert.Contains("rescan", station.GlobalStatus);
+        await Finished(3);
+        Assert.True(station.GlobalStatus.Contains("rescan"), station.GlobalStatus);
         Assert.Equal((uint)SMBaseSignals.FAIL, Sent()[^1]);
         Assert.Equal(4, station.Counts.Total);
     }
