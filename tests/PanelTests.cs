@@ -28,7 +28,7 @@ using Xunit;
 
 namespace IDEA.TestExecutive.App.Tests;
 
-public class PanelTests
+public class PanelTests : IDisposable
 {
     // Step "Hold" waits for Gate; "Measure" fails the virtual nest FailUnit.
     public class Methods : TestMethodsBase
@@ -63,7 +63,7 @@ public class PanelTests
     private StateMachineBase _stateMachine = null!;
     private StateMachineDevice _device = null!;
 
-    private Station Create(int units, bool topology = true, bool configure = true)
+    private Station Create(int units, bool topology = true)
     {
         TestAppData.UseDatabases();
         DeviceServiceManager.Instance.Reload();
@@ -85,16 +85,19 @@ public class PanelTests
             Name = "P" + Guid.NewGuid().ToString("N")[..8],
             Steps = [new Step { Order = 0, Name = "Hold", Method = "Hold" }, new Step { Order = 1, Name = "Measure", Method = "Measure" }]
         };
-        using (var database = new TEDatabaseService())
-        {
-            database.Scripts.Add(script);
-            database.SaveChanges();
-        }
+        using (var database = new TEDatabaseService()) { database.Scripts.Add(script); database.SaveChanges(); }
         Assert.True(_station.LoadScript(script.Id));
-        if (configure) _station.ConfigurePanelExecution(manager => manager.CreateFullScriptPanelPlan(), PanelReportPolicy.PerUnit);
+        _station.ConfigurePanelExecution(manager => manager.CreateFullScriptPanelPlan(), PanelReportPolicy.PerUnit);
         _stateMachine = new StateMachineBase(_station);
         _device = (StateMachineDevice)_stateMachine.Device!;
         return _station;
+    }
+
+    // Settings are shared with the other test classes.
+    public void Dispose()
+    {
+        SettingsManager.Instance.SetSection(PanelScanConfiguration.SectionKey, null);
+        SettingsManager.Instance.BarcodeSettings.ParsersDic = new();
     }
 
     private TestManager Nest(int nest) => _station.TestManagers[nest];
