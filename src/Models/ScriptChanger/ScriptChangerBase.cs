@@ -131,6 +131,6 @@ public abstract class ScriptChangerBase : IScriptChanger
     /// <summary>Serials missing after the scanned ones are left empty, for the resolver to fill from the first.</summary>
     private static ResolvedPanelScan Resolve(PanelScanConfiguration panel, IReadOnlyList<string> serials, ScanResult scan, int[] nests)
         => PanelScanResolver.ResolveExplicit(panel,
-            serials.Concat(Enumerable.Repeat(string.Empty, Math.Max(0, panel.UnitCount - serials.Count))).ToArray(), scan.Script.Id, Guid.NewGuid(),
-            panel.Assignments?.Select(assignment => assignment.Nest).Distinct().ToArray() ?? nests);
+            serials.Concat(Enumerable.Repeat(string.Empty, Math.Max(0, panel.UnitCount - serials.Count))).ToArray(),
+            scan.Script.Id, Guid.NewGuid(), panel.Assignments?.Select(assignment => assignment.Nest).Distinct().ToArray() ?? nests);
 }
