@@ -94,7 +94,8 @@ public class ScriptLoaderService : BindableBase
 
         try
         {
-            await TestManagerService.LoadScriptAsync(script, false, false);
+            if (!await TestManagerService.LoadScriptAsync(script, false, false))
+                throw new InvalidOperationException($"Script {script.Id} was not loaded");
             
             // The id is stored only after the load succeeds, so a failed load leaves the saved
             // last-loaded model unchanged.
