@@ -30,7 +30,7 @@ public class StartupAndDataTests
     private static string Signals => Path.Combine(TestAppData.Dir, "signals.json");
     private static string IoMap => Path.Combine(TestAppData.Dir, "io.json");
 
-    private static string Hash(string password) => password.GetSHA1Password().ByteArrayToHexString(false);
+    private static string Hash(string text) => text.GetSHA1Password().ByteArrayToHexString(false);
 
     private static SecureString Secure(string text)
     {
@@ -118,20 +118,19 @@ public class StartupAndDataTests
         Assert.False(File.Exists(IoMap));
     }
 
-    private static (ScriptLoaderService Loader, TestManagerService Tests, IContainerProvider Container) CreateLoader()
+    private static (ScriptLoaderService, TestManagerService, IContainerProvider) CreateLoader()
     {
         TestAppData.UseDatabases();
         var container = new SimpleContainer();
         TestManagerModule.RegisterTypes(container);
-        var tests = container.Resolve<TestManagerService>();
-        tests.CreateExplicitTestManagers(2);
-        return (container.Resolve<ScriptLoaderService>(), tests, container);
+        container.Resolve<TestManagerService>().CreateExplicitTestManagers(2);
+        return (container.Resolve<ScriptLoaderService>(), container.Resolve<TestManagerService>(), container);
     }
 
     private static Script AddScript(string name, bool deleted = false)
     {
         using var te = new TEDatabaseService();
-        var script = new Script { Name = name, IsDeleted = deleted, Steps = [new Step { Name = "one", Method = "One" }] };
+        var script = new Script { Name = name, IsDeleted = deleted };
         te.Scripts.Add(script);
         te.SaveChanges();
         return script;
@@ -239,7 +238,7 @@ public class StartupAndDataTests
         page.SaveDataTask().Wait();
         Assert.True(new LoginService().Login("user" + suffix, "new-one"));
 
-        page.DeleteUserCommand.Execute(login.CurrentUser);
+        page.DeleteUserCommand.Execute(page.Users.First(u => u.Id == login.CurrentUser!.Id));
         page.DeleteUserCommand.Execute(created);
         page.SaveDataTask().Wait();
         using (var te = new TEDatabaseService())
@@ -248,7 +247,7 @@ public class StartupAndDataTests
             Assert.False(te.Users.Any(u => u.Id == created.Id));
         }
         login.Logout();
-        Assert.Null(login.CurrentUser);
+        Assert.False(login.IsLogged);
     }
 
     [Fact]
@@ -268,14 +267,8 @@ public class StartupAndDataTests
         SettingsManager.Instance.AccessZonesSettings.Remove(LoginService.DebugAccessZone);
         Assert.True(login.HasDebugAccess());
         SettingsManager.Instance.AccessZonesSettings[LoginService.DebugAccessZone] = new() { MinLevel = WorkerUserLevel.TECHNICIAN };
-        try
-        {
-            Assert.False(login.HasDebugAccess());
-        }
-        finally
-        {
-            SettingsManager.Instance.AccessZonesSettings.Remove(LoginService.DebugAccessZone);
-        }
+        Assert.False(login.HasDebugAccess());
+        SettingsManager.Instance.AccessZonesSettings.Remove(LoginService.DebugAccessZone);
     }
 
     private static void SetBackup(bool enabled, int months, string folder)
