@@ -1,4 +1,5 @@
 using IDEA.Settings.Manager;
+using Microsoft.EntityFrameworkCore;
 using IDEA.TestExecutive.DB.Services;
 using IDEA.TestRuns.DB;
 using IDEA.TestRuns.Services;
@@ -36,8 +37,8 @@ public static class TestAppData
     private static bool _databases;
 
     /// <summary>
-    ///     Points both connection strings at fresh databases of the MariaDB that .ci/run starts (127.0.0.1:3306, te/te)
-    ///     and migrates them, once per test run.
+    ///     Points both connection strings at emptied databases of the MariaDB that .ci/run starts (127.0.0.1:3306, te/te)
+    ///     and migrates them, once per test run (one test run at a time).
     /// </summary>
     public static void UseDatabases()
     {
@@ -47,11 +48,18 @@ public static class TestAppData
             {
                 return;
             }
-            var suffix = Environment.ProcessId + "_" + DateTime.UtcNow.Ticks % 100000;
             string Connection(string database) =>
-                $"Server=127.0.0.1;Port=3306;Database={database}_{suffix};User ID=te;Password=te;SslMode=Disabled";
+                $"Server=127.0.0.1;Port=3306;Database={database}_tests;User ID=te;Password=te;SslMode=Disabled";
             File.WriteAllText(Path.Combine(Dir, "databases.json"),
                 $$"""{"TEDatabaseService": "{{Connection("te")}}", "{{TestRunDbContext.ConnSettingNameStr}}": "{{Connection("tr")}}"}""");
+            using (var te = new TEDatabaseService())
+            {
+                te.Database.EnsureDeleted();
+            }
+            using (var tr = new TestRunDbContext(new DbContextOptionsBuilder<TestRunDbContext>().UseMySQL(Connection("tr")).Options))
+            {
+                tr.Database.EnsureDeleted();
+            }
             TEDatabaseService.ApplyPendingMigrations();
             TestRunDatabaseService.ApplyPendingMigrations();
             _databases = true;
