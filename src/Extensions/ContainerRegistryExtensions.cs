@@ -4,10 +4,9 @@ namespace IDEA.TestExecutive.App.Extensions;
 
 public static class ContainerRegistryExtensions
 {
-    /// <summary>Registers the dialog service and the wrapper the view models raise dialogs through.</summary>
+    /// <summary>Registers the wrapper the view models raise dialogs through (the application provides the dialog service).</summary>
     public static IContainerRegistry RegisterIdeaDialogs(this IContainerRegistry containerRegistry)
     {
-        containerRegistry.RegisterSingleton<IDialogService, DialogService>();
         containerRegistry.RegisterSingleton<DialogServiceWrapper>();
         return containerRegistry;
     }

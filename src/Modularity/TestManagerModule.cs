@@ -8,6 +8,7 @@ using IDEA.TestExecutive.App.Notifications;
 using IDEA.TestExecutive.App.Services;
 using IDEA.TestExecutive.App.ViewModels;
 using IDEA.TestExecutive.App.Views;
+using IDEA.TestExecutive.App.Views.Layouts;
 using IDEA.TestExecutive.Core.Interfaces;
 using IDEA.TestExecutive.Core.Models;
 using IDEA.TestExecutive.Core.Services;

@@ -45,7 +45,8 @@ namespace Prism.Ioc
     /// <summary>
     /// A small container: constructor injection through the public constructor with the most parameters that it
     /// can all supply; unregistered concrete classes resolve as new instances; one singleton per implementation type,
-    /// whichever service types it is registered under. It registers itself as its own provider and registry.
+    /// whichever service types it is registered under. It registers itself as its own provider and registry, and, as a
+    /// Prism application does before its modules, the region manager and the dialog service.
     /// </summary>
     public class SimpleContainer : IContainerExtension
     {
@@ -60,6 +61,8 @@ namespace Prism.Ioc
         {
             foreach (var type in new[] { typeof(IContainerProvider), typeof(IContainerRegistry), typeof(IContainerExtension), typeof(SimpleContainer) })
                 RegisterInstance(type, this);
+            RegisterSingleton(typeof(IRegionManager), typeof(RegionManager));
+            RegisterSingleton(typeof(IDialogService), typeof(DialogService));
         }
 
         public IContainerRegistry RegisterInstance(Type type, object instance) => RegisterInstance(type, instance, "");
