@@ -56,8 +56,17 @@ namespace IDEA.TestExecutive.App.Views
             LoadTheme(UserInterfaceVersion.UIVersion2024);
         }
 
+        /// <summary>Shows the version's layout; its resources (the nest status view) serve the views inside.</summary>
         public void LoadTheme(UserInterfaceVersion version)
         {
+            var layout = UserInterfaces[version];
+            var resources = new ResourceDictionary
+            {
+                Source = new Uri($"pack://application:,,,/IDEA.TestExecutive.App;component/Views/{layout.XamlFilename}")
+            };
+            Resources.MergedDictionaries.Clear();
+            Resources.MergedDictionaries.Add(resources);
+            LayoutHost.ContentTemplate = (DataTemplate)resources[layout.ResourceKey];
         }
 
         private void UserControl_Loaded(object? sender, RoutedEventArgs e)
