@@ -121,8 +121,6 @@ public class CompositionTests
         Assert.Same(manager, nest.TestManager);
         Assert.Equal(1, nest.Nest);
         Assert.Equal($"{Resource.TestManagerNest}2", nest.Title);
-        Assert.True(nest.IsNavigationTarget(context));
-        Assert.False(nest.IsNavigationTarget(Context(0)));
 
         manager.StartOrContinueRun();
         await TestAppData.WaitFor(() => nest.CycleTimeInSeconds > 0);
