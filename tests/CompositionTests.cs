@@ -115,6 +115,7 @@ public class CompositionTests
         NavigationContext Context(int nest) => new("TestManagerNestRegion", "TesterAsyncNest",
             new NavigationParameters { { "title", "Nest" }, { "Context", nest }, { "docId", nest + 1 } });
         var nest = container.Resolve<TesterAsyncNestViewModel>();
+        var outOfRange = container.Resolve<TesterAsyncNestViewModel>();
         var context = Context(1);
         nest.OnNavigatedTo(context);
         var manager = service.TestManagers[1];
@@ -127,7 +128,6 @@ public class CompositionTests
         manager.SetStatusAndProgress(ScriptRunnerStatus.Paused, 0);
         Assert.True(nest.PanelDebugger.IsActive);
 
-        var outOfRange = container.Resolve<TesterAsyncNestViewModel>();
         Assert.Throws<InvalidOperationException>(() => outOfRange.OnNavigatedTo(Context(2)));
 
         nest.OnNavigatedFrom(context);
