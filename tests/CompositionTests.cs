@@ -98,14 +98,7 @@ public class CompositionTests
     public async Task A_nest_navigated_to_takes_its_manager_follows_its_cycle_time_and_lets_go_when_left()
     {
         var (container, _) = Compose();
-        int scriptId;
-        using (var database = new TEDatabaseService())
-        {
-            var script = new Script { Name = "composition", Steps = [new Step { Order = 1, Name = "wait", Method = nameof(WaitMethods.Wait) }] };
-            database.Scripts.Add(script);
-            database.SaveChanges();
-            scriptId = script.Id;
-        }
+        var scriptId = TestAppData.AddScript("composition", [nameof(WaitMethods.Wait)]).Id;
         var service = container.Resolve<TestManagerService>();
         service.CreateExplicitTestManagers(2, _ => new WaitMethods());
         Assert.True(service.LoadScript(scriptId));

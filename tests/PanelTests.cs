@@ -80,12 +80,7 @@ public class PanelTests : IDisposable
         _station = new Station();
         ((StatisticsService)_station.StatisticsService).ClearStatistics();
         _station.CreateExplicitTestManagers(2, _ => new Methods());
-        var script = new Script
-        {
-            Name = "P" + Guid.NewGuid().ToString("N")[..8],
-            Steps = [new Step { Order = 0, Name = "Hold", Method = "Hold" }, new Step { Order = 1, Name = "Measure", Method = "Measure" }]
-        };
-        using (var database = new TEDatabaseService()) { database.Scripts.Add(script); database.SaveChanges(); }
+        var script = TestAppData.AddScript("P" + Guid.NewGuid().ToString("N")[..8], ["Hold", "Measure"]);
         Assert.True(_station.LoadScript(script.Id));
         _station.ConfigurePanelExecution(manager => manager.CreateFullScriptPanelPlan(), PanelReportPolicy.PerUnit);
         _stateMachine = new StateMachineBase(_station);

@@ -34,10 +34,7 @@ public sealed class ScriptChangerTests : IDisposable
         TestAppData.UseDatabases();
         if (_a is null)
         {
-            using var db = new TEDatabaseService();
-            (_a, _b) = (new Script { Name = "ScanModelA" }, new Script { Name = "ScanModelB" });
-            db.Scripts.AddRange(_a, _b);
-            db.SaveChanges();
+            (_a, _b) = (TestAppData.AddScript("ScanModelA"), TestAppData.AddScript("ScanModelB"));
         }
         SettingsManager.Instance.BarcodeSettings = new()
         {

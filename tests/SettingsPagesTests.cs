@@ -194,12 +194,7 @@ public class SettingsPagesTests : IDisposable
     public async Task Toolbar_starts_the_editors_and_explorer_from_the_settings_paths()
     {
         TestAppData.UseDatabases();
-        var script = new Script { Name = "toolbar" };
-        await using (var database = new TEDatabaseService())
-        {
-            database.Scripts.Add(script);
-            await database.SaveChangesAsync();
-        }
+        var script = TestAppData.AddScript("toolbar");
         var loaded = new TestManagerService(new PrinterService(), null);
         loaded.CreateExplicitTestManagers(1);
         Assert.True(loaded.LoadScript(script.Id));

@@ -127,20 +127,11 @@ public class StartupAndDataTests
         return (container.Resolve<ScriptLoaderService>(), container.Resolve<TestManagerService>(), container);
     }
 
-    private static Script AddScript(string name, bool deleted = false)
-    {
-        using var te = new TEDatabaseService();
-        var script = new Script { Name = name, IsDeleted = deleted };
-        te.Scripts.Add(script);
-        te.SaveChanges();
-        return script;
-    }
-
     [Fact]
     public async Task Loading_the_selected_script_puts_it_in_every_nest_and_stores_it_as_last_model()
     {
         var (loader, tests, container) = CreateLoader();
-        var script = AddScript("Loaded model");
+        var script = TestAppData.AddScript("Loaded model");
         var changer = container.Resolve<ScriptChangerService>();
         Script? raised = null;
         loader.OnScriptLoaded += s => raised = s;
@@ -184,9 +175,9 @@ public class StartupAndDataTests
     public void Script_list_hides_deleted_scripts_and_filters_by_search_text_ignoring_case()
     {
         var (loader, _, _) = CreateLoader();
-        var label = AddScript("LABEL check " + Guid.NewGuid());
-        var other = AddScript("Other " + Guid.NewGuid());
-        var deleted = AddScript("Label deleted " + Guid.NewGuid(), deleted: true);
+        var label = TestAppData.AddScript("LABEL check " + Guid.NewGuid());
+        var other = TestAppData.AddScript("Other " + Guid.NewGuid());
+        var deleted = TestAppData.AddScript("Label deleted " + Guid.NewGuid(), deleted: true);
         // The listing part of OpenLoadScript (its sorting needs WPF's SortDescription).
         using (var te = new TEDatabaseService())
             loader.ItemCollection.LoadCollection(te.GetExistingScripts(false).Append<object>("separator"), null, null);

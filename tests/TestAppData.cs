@@ -1,5 +1,6 @@
 using IDEA.Settings.Manager;
 using Microsoft.EntityFrameworkCore;
+using IDEA.TestExecutive.DB;
 using IDEA.TestExecutive.DB.Services;
 using IDEA.TestRuns.DB;
 using IDEA.TestRuns.Services;
@@ -64,6 +65,20 @@ public static class TestAppData
             TestRunDatabaseService.ApplyPendingMigrations();
             _databases = true;
         }
+    }
+
+    /// <summary>Stores a script whose steps call the given test methods, in order.</summary>
+    public static Script AddScript(string name, IEnumerable<string>? methods = null, bool deleted = false)
+    {
+        var script = new Script
+        {
+            Name = name, IsDeleted = deleted,
+            Steps = (methods ?? []).Select((method, i) => new Step { Order = i, Name = method, Method = method }).ToList()
+        };
+        using var database = new TEDatabaseService();
+        database.Scripts.Add(script);
+        database.SaveChanges();
+        return script;
     }
 
     /// <summary>Waits until a condition holds (the code under test runs async void handlers).</summary>

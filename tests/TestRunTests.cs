@@ -79,8 +79,7 @@ public class TestRunTests
     // Nests with their test methods, a script of the given step methods loaded, and the state machine.
     private StateMachineBase Station(TestManagerMode mode, int nests, params string[] steps)
     {
-        var script = new Script { Name = "run", Steps = steps.Select((method, i) => new Step { Order = i, Name = method, Method = method }).ToList() };
-        using (var db = new TEDatabaseService()) { db.Scripts.Add(script); db.SaveChanges(); }
+        var script = TestAppData.AddScript("run", steps);
         _tms.TestManagerMode = mode;
         _tms.CreateExplicitTestManagers(nests, _ => { var methods = new Methods(); _methods.Add(methods); return methods; });
         Assert.True(_tms.LoadScript(script.Id));
