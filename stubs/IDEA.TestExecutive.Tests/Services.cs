@@ -55,7 +55,6 @@ namespace IDEA.TestExecutive.Tests.Services
         }
 
         public IReadOnlyList<(ScriptRunnerStatus Status, int Progress)> Nests { get { lock (this) return _nests.ToArray(); } }
-        public bool AnyActive => Nests.Any(nest => nest.Status != ScriptRunnerStatus.Ready);
     }
 
     // Turns finished runs into what the result database stores: one PanelUnitTestRun per unit.

@@ -52,12 +52,6 @@ public class CollectionBinder<T> : BindableBase
         Refresh();
     }
 
-    public void ClearSortDescriptions()
-    {
-        _sorts.Clear();
-        Refresh();
-    }
-
     /// <summary>Applies the filter and sort keys again (e.g. after the filter's inputs changed).</summary>
     public void Refresh()
     {

@@ -39,13 +39,10 @@ public class DialogCoordinator : IDialogCoordinator
 {
     public static readonly IDialogCoordinator Instance = new DialogCoordinator();
 
-    private readonly List<MessageRequest> _messages = new();
     private readonly List<ProgressDialogController> _progressDialogs = new();
 
     /// <summary>Answers message dialogs (set by a host or a test); without it every message is answered Negative.</summary>
     public static Func<MessageRequest, MessageDialogResult>? MessageHandler { get; set; }
-
-    public IReadOnlyList<MessageRequest> Messages { get { lock (_messages) return _messages.ToList(); } }
 
     public IReadOnlyList<ProgressDialogController> ProgressDialogs { get { lock (_progressDialogs) return _progressDialogs.ToList(); } }
 
@@ -53,7 +50,6 @@ public class DialogCoordinator : IDialogCoordinator
         MessageDialogStyle style = MessageDialogStyle.Affirmative, MetroDialogSettings? settings = null)
     {
         var request = new MessageRequest(context, title, message, style, settings ?? new MetroDialogSettings());
-        lock (_messages) _messages.Add(request);
         return Task.FromResult(MessageHandler?.Invoke(request) ?? MessageDialogResult.Negative);
     }
 

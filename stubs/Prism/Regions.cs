@@ -76,9 +76,6 @@ public class Region
     public IEnumerable<object> Views => Entries.Select(e => e.View);
 
     public object? ActiveView { get; internal set; }
-
-    /// <summary>Navigation requests waiting for the region's host.</summary>
-    public int PendingNavigationCount => Pending.Count;
 }
 
 /// <summary>
