@@ -97,12 +97,12 @@ public class CompositionTests
     [Fact]
     public async Task A_nest_navigated_to_takes_its_manager_follows_its_cycle_time_and_lets_go_when_left()
     {
+        await new UiThreadContext();
         var (container, _) = Compose();
         var scriptId = TestAppData.AddScript("composition", [nameof(WaitMethods.Wait)]).Id;
         var service = container.Resolve<TestManagerService>();
         service.CreateExplicitTestManagers(2, _ => new WaitMethods());
         Assert.True(service.LoadScript(scriptId));
-        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
 
         // As NavigateNests asks; the region manager hands the context to the view's view model.
         NavigationContext Context(int nest) => new("TestManagerNestRegion", "TesterAsyncNest",

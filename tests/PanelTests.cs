@@ -212,9 +212,10 @@ public class PanelTests : IDisposable
     [Fact]
     public async Task Play_runs_a_serial_free_debug_panel_and_resumes_it_at_breakpoints_stored_but_not_counted_or_printed()
     {
+        await new UiThreadContext();
         var station = Create(2, topology: false);
         Nest(0).ScriptToRun.Steps[1].HasBreakpoint = true;
-        var debugger = new PanelDebuggerViewModel(station, new SynchronizationContext());
+        var debugger = new PanelDebuggerViewModel(station, SynchronizationContext.Current!);
         debugger.Bind(Nest(0));
         debugger.UnitCount = 2;
         Assert.True(debugger.CanPlayDebug && debugger.CanEditCount);
@@ -253,8 +254,9 @@ public class PanelTests : IDisposable
     [Fact]
     public async Task A_selected_VirtualNest_starts_paused_steps_and_plays_only_with_debug_access()
     {
+        await new UiThreadContext();
         var station = Create(4);
-        var debugger = new PanelDebuggerViewModel(station, new SynchronizationContext());
+        var debugger = new PanelDebuggerViewModel(station, SynchronizationContext.Current!);
         debugger.Bind(Nest(0));
         debugger.UnitCount = 4;
         debugger.SelectedTarget = debugger.Targets[1];
@@ -285,10 +287,10 @@ public class PanelTests : IDisposable
     }
 
     [Fact]
-    public void Debug_options_open_once_with_the_nest_and_recovery_and_close_on_navigating_away()
+    public async Task Debug_options_open_once_with_the_nest_and_recovery_and_close_on_navigating_away()
     {
+        await new UiThreadContext();
         var station = Create(1, topology: false);
-        SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
         var container = new SimpleContainer();
         ContainerLocator.SetContainerExtension(container);
         // What TestManagerUIModule's RegisterDialog records (its view is WPF).
@@ -310,6 +312,5 @@ public class PanelTests : IDisposable
         Assert.Null(options.Nest);
         Assert.True(nest.OpenDebugOptionsCommand.CanExecute(recovery));
         ContainerLocator.ResetContainer();
-        SynchronizationContext.SetSynchronizationContext(null);
     }
 }

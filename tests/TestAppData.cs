@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using IDEA.Settings.Manager;
 using Microsoft.EntityFrameworkCore;
 using IDEA.TestExecutive.DB;
@@ -94,4 +96,32 @@ public static class TestAppData
             await Task.Delay(20);
         }
     }
+}
+
+/// <summary>
+///     A UI thread: one thread runs the posted callbacks one at a time, in order, as a dispatcher does. Awaiting a new one
+///     moves the test onto that thread, where what follows and every later await run between the posted callbacks.
+/// </summary>
+public sealed class UiThreadContext : SynchronizationContext, INotifyCompletion
+{
+    private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _posts = new();
+
+    public UiThreadContext()
+    {
+        new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (callback, state) in _posts.GetConsumingEnumerable()) callback(state);
+        }) { IsBackground = true }.Start();
+    }
+
+    public override void Post(SendOrPostCallback d, object? state) => _posts.Add((d, state));
+
+    public UiThreadContext GetAwaiter() => this;
+
+    public bool IsCompleted => false;
+
+    public void OnCompleted(Action continuation) => Post(_ => continuation(), null);
+
+    public void GetResult() { }
 }

@@ -164,5 +164,6 @@ public class DebugDropHandler : IDropTarget
 
         IsHitOriginalState = null;
         previousStep = null;
+        NewStep = null;
     }
 }
