@@ -7,5 +7,6 @@ public partial class MainWindow
     {
         InitializeComponent();
         Loaded += (_, _) => (DataContext as StationViewModel)?.OnLoadedCommand.Execute();
+        Closing += (_, args) => IDEA.UI.Events.AppClosingEvent.Instance.Publish(args);
     }
 }

@@ -59,12 +59,14 @@ public class SettingsPagesTests : IDisposable
         service.AddHook(new BarcodeEnableSettingsHook(stateMachine));
         var devices = new DevicesViewModel(service);
         var backup = new BackupSettingsViewModel(service);
+        var tester = SettingsManager.Instance.TesterSettings; // what the General page binds
 
         service.OpenCommand.Execute();
         await TestAppData.WaitFor(() => service.IsOpen);
         Assert.Equal([(uint)SMBaseSignals.DISABLE], device.SentSignals.Select(s => s.Signal));
 
         backup.Months = 7;
+        tester.Name = "Station 7";
         SettingsManager.Instance.BarcodeSettings.Enabled = true;
         UseDevices((1, HardwareDeviceType.StateMachine), (2, HardwareDeviceType.Scanner), (3, HardwareDeviceType.Printer));
         service.SaveCommand.Execute();
@@ -77,7 +79,8 @@ public class SettingsPagesTests : IDisposable
         SettingsManager.Instance.ResultsBackupSettings.MonthInterval = 1;
         service.CancelCommand.Execute();
         await TestAppData.WaitFor(() => !service.IsBusy);
-        Assert.Equal(7, SettingsManager.Instance.ResultsBackupSettings.MonthInterval);
+        Assert.Equal((7, "Station 7"),
+            (SettingsManager.Instance.ResultsBackupSettings.MonthInterval, SettingsManager.Instance.TesterSettings.Name));
         Assert.Equal(3, device.InitializeCount);
         Assert.Equal((uint)SMBaseSignals.READY, device.SentSignals[^1].Signal);
         Assert.Single(device.MemoryWrites);
@@ -222,10 +225,16 @@ public class SettingsPagesTests : IDisposable
     public void Toolbar_logs_a_bad_path_instead_of_throwing_and_keeps_custom_items()
     {
         var toolbar = new SimpleToolbarService();
+        var enabled = new List<bool>();
+        toolbar.OpenScriptEditorCommand.CanExecuteChanged += (_, _) => enabled.Add(toolbar.OpenScriptEditorCommand.CanExecute(null));
+        toolbar.OpenVisionEditorCommand.CanExecuteChanged += (_, _) => enabled.Add(toolbar.OpenVisionEditorCommand.CanExecute(null));
         SettingsManager.Instance.ScriptEditorPath = SettingsManager.Instance.TestRunExplorerPath = "/nonexistent/editor";
+        SettingsManager.Instance.VisionEditorPath = "";
         toolbar.OpenScriptEditorCommand.Execute(new TestManagerService(new PrinterService(), null));
+        toolbar.OpenVisionEditorCommand.Execute(null);
         toolbar.OpenExplorerCommand.Execute();
         Assert.False(toolbar.IsBusy);
+        Assert.Equal([false, true, false, true], enabled);
 
         var item = new IDEA.UI.Wpf.Models.ToolbarItemModel { Title = "custom" };
         toolbar.AddItem(item);

@@ -135,6 +135,7 @@ namespace IDEA.TestExecutive.App.Services
             {
                 // Cleared in finally so IsBusy is reset whether the launch succeeds or throws.
                 IsBusy = false;
+                OpenScriptEditorCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -191,6 +192,7 @@ namespace IDEA.TestExecutive.App.Services
             finally
             {
                 IsBusy = false;
+                OpenVisionEditorCommand.RaiseCanExecuteChanged();
             }
         }
 

@@ -1,3 +1,4 @@
+using IDEA.TestExecutive.App.ViewModels;
 using MahApps.Metro.Controls;
 
 namespace IDEA.TestExecutive.App.Views;
@@ -12,7 +13,7 @@ public partial class MaintenanceWindow
 	/// <summary>
 	///     Initializes <see cref="MaintenanceWindow" />.
 	/// </summary>
-	public MaintenanceWindow() { InitializeComponent(); }
+	public MaintenanceWindow() { InitializeComponent(); DataContext = ContainerLocator.Container.Resolve<MaintenanceWindowViewModel>(); }
 
 	#endregion
 }

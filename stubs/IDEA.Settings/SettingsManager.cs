@@ -80,13 +80,25 @@ public class SettingsManager
         Log.Verbose("Settings saved to {Path}", path);
     }
 
-    /// <summary>Reads settings.json again into this instance; a missing file gives the defaults.</summary>
+    /// <summary>
+    /// Reads settings.json again into this instance; a missing file gives the defaults. A settings object already here
+    /// (e.g. TesterSettings) stays and takes the read values, so what a page has bound to is what Save writes.
+    /// </summary>
     public void Reload()
     {
         var fresh = Load();
         lock (_sync)
         {
-            foreach (var p in _copied) p.SetValue(this, p.GetValue(fresh));
+            foreach (var p in _copied)
+            {
+                if (!p.PropertyType.IsValueType && p.GetValue(this) is { } current and not System.Collections.IEnumerable &&
+                    p.GetValue(fresh) is { } read)
+                {
+                    foreach (var value in p.PropertyType.GetProperties().Where(v => v.CanRead && v.CanWrite))
+                        value.SetValue(current, value.GetValue(read));
+                }
+                else p.SetValue(this, p.GetValue(fresh));
+            }
             _sections = fresh._sections;
         }
     }
