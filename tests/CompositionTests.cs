@@ -37,6 +37,7 @@ public class CompositionTests
         public IContainerRegistry RegisterInstance(Type type, object instance) => Note(type, () => inner.RegisterInstance(type, instance));
         public IContainerRegistry RegisterInstance(Type type, object instance, string name) => Note(type, () => inner.RegisterInstance(type, instance, name));
         public IContainerRegistry RegisterSingleton(Type from, Type to) => Note(from, () => inner.RegisterSingleton(from, to));
+        public IContainerRegistry RegisterSingleton(Type type, Func<IContainerProvider, object> factory) => Note(type, () => inner.RegisterSingleton(type, factory));
         public IContainerRegistry Register(Type from, Type to) => Note(from, () => inner.Register(from, to));
         public IContainerRegistry Register(Type from, Type to, string name) => Note(from, () => inner.Register(from, to, name));
     }

@@ -175,6 +175,18 @@ public sealed class ScriptChangerTests : IDisposable
         Assert.Null(_service.LatestScan);
         Assert.Equal(new[] { "S1", "S2" }, Serials);
         Assert.Equal(_b!.Id, _tms.LoadedScript.Id);
+        // A model that fails to load (nest 2 is still running) is refused, not acknowledged.
+        var running = _tms.TestManagers[1];
+        running.LoadScript(TestAppData.AddScript("hold", ["Hold", "Hold"]).Id, false, false);
+        running.StepInto();
+        scanner.Feed("ScanModelA-S6");
+        scanner.Feed("ScanModelA-S7");
+        _device.FeedSignal((uint)SMBaseSignals.READ_BARCODE, 0);
+        await TestAppData.WaitFor(() => Sent(SMBaseSignals.NACK) == 2);
+        running.CancelBlocking();
+        Assert.Equal(1, Sent(SMBaseSignals.ACK));
+        Assert.Null(_service.LatestScan);
+        Assert.Equal(new[] { "S1", "S2" }, Serials);
     }
 
     [Fact]

@@ -125,8 +125,9 @@ public class SettingsPagesTests : IDisposable
 
         page.Parsers[1].Regex = "^SN";
         page.Parsers.Add(new RegexWrapper("Lot", "^L"));
+        page.Parsers.RemoveAt(0);
         await page.SaveDataTask();
-        Assert.Equal(new Dictionary<string, string> { ["Model"] = "^M", ["Serial"] = "^SN", ["Lot"] = "^L" },
+        Assert.Equal(new Dictionary<string, string> { ["Serial"] = "^SN", ["Lot"] = "^L" },
             SettingsManager.Instance.BarcodeSettings.ParsersDic);
     }
 
@@ -135,6 +136,8 @@ public class SettingsPagesTests : IDisposable
     {
         var jupiter = new JupiterSettingsViewModel(new SettingsService());
         var spectrum = new SpectrumSettingsViewModel(new SettingsService());
+        var changed = new List<string?>();
+        jupiter.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         UseDevices((2, HardwareDeviceType.JUPITER), (1, HardwareDeviceType.JUPITER), (3, HardwareDeviceType.Spectroradiometer));
         await jupiter.LoadDataTask();
         await spectrum.LoadDataTask();
@@ -142,6 +145,9 @@ public class SettingsPagesTests : IDisposable
         Assert.Equal([3], spectrum.Devices.Select(d => d.Id));
         Assert.Equal([ChromaFXType.IRIS_V2, ChromaFXType.JUPITER_V3], jupiter.ChromaFxTypes);
         Assert.Equal(SerialPort.GetPortNames(), spectrum.COMPorts);
+        // The lists come after the view is bound: it is told of them.
+        Assert.Contains(nameof(jupiter.COMPorts), changed);
+        Assert.Contains(nameof(jupiter.ChromaFxTypes), changed);
     }
 
     [Fact]
@@ -225,16 +231,18 @@ public class SettingsPagesTests : IDisposable
     public void Toolbar_logs_a_bad_path_instead_of_throwing_and_keeps_custom_items()
     {
         var toolbar = new SimpleToolbarService();
-        var enabled = new List<bool>();
-        toolbar.OpenScriptEditorCommand.CanExecuteChanged += (_, _) => enabled.Add(toolbar.OpenScriptEditorCommand.CanExecute(null));
-        toolbar.OpenVisionEditorCommand.CanExecuteChanged += (_, _) => enabled.Add(toolbar.OpenVisionEditorCommand.CanExecute(null));
+        var (script, vision) = (new List<bool>(), new List<bool>());
+        toolbar.OpenScriptEditorCommand.CanExecuteChanged += (_, _) => script.Add(toolbar.OpenScriptEditorCommand.CanExecute(null));
+        toolbar.OpenVisionEditorCommand.CanExecuteChanged += (_, _) => vision.Add(toolbar.OpenVisionEditorCommand.CanExecute(null));
         SettingsManager.Instance.ScriptEditorPath = SettingsManager.Instance.TestRunExplorerPath = "/nonexistent/editor";
         SettingsManager.Instance.VisionEditorPath = "";
         toolbar.OpenScriptEditorCommand.Execute(new TestManagerService(new PrinterService(), null));
         toolbar.OpenVisionEditorCommand.Execute(null);
         toolbar.OpenExplorerCommand.Execute();
         Assert.False(toolbar.IsBusy);
-        Assert.Equal([false, true, false, true], enabled);
+        // Each launch holds both editors (the busy flag is shared) and gives both back.
+        Assert.Equal([false, true, false, true], script);
+        Assert.Equal(script, vision);
 
         var item = new IDEA.UI.Wpf.Models.ToolbarItemModel { Title = "custom" };
         toolbar.AddItem(item);

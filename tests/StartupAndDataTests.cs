@@ -219,13 +219,14 @@ public class StartupAndDataTests
         var created = (TEUser)page.Users.Last();
         created.Name = "user" + suffix;
         Assert.True(page.IsChangingPassword);
-        Assert.Equal(Hash("12345678"), created.Password);
+        Assert.True(PasswordHash.Verify("12345678", created.Password));
         page.CommitPasswordCommand.Execute(new Passwords("", ""));
         Assert.Equal("Passwords cannot be empty", page.ErrorString);
         page.CommitPasswordCommand.Execute(new Passwords("new-one", "new-two"));
         Assert.Equal("Passwords do not match", page.ErrorString);
         page.CommitPasswordCommand.Execute(new Passwords("new-one", "new-one"));
         Assert.False(page.IsChangingPassword);
+        Assert.NotEqual(Hash("new-one"), created.Password); // salted, not a bare SHA-1
         page.SaveDataTask().Wait();
         Assert.True(new LoginService().Login("user" + suffix, "new-one"));
 
@@ -322,6 +323,13 @@ public class StartupAndDataTests
         SetBackup(true, 2, folder);
         await BeforeNestsStart();
         Assert.Empty(RunStarts());
+
+        // A failing backup (no folder set) lets the next nest start go on.
+        SetBackup(true, 1, null!);
+        LastBackup(null);
+        var notification = new DatabaseAutoBackupNotification(new object(), DialogCoordinator.Instance);
+        foreach (var _ in new[] { 1, 2 })
+            await Assert.ThrowsAsync<ArgumentNullException>(() => notification.OnNestStarting(0, new TestCancelEventArgs()).WaitAsync(TimeSpan.FromSeconds(5)));
         SetBackup(false, 1, "");
     }
 
@@ -338,7 +346,7 @@ public class StartupAndDataTests
         TestRunSqlUtilities.DeleteTestRunsOutsideFrom(data, Day(2).AddDays(1));
         Assert.Equal([Day(3), Day(4)], RunStarts());
 
-        TestRunSqlUtilities.DeleteTestRunsOutsideFrom(data, Day(4).AddDays(1), Day(3).AddDays(1));
+        TestRunSqlUtilities.DeleteTestRunsOutsideFrom(data, Day(3), Day(4).AddDays(-1));
         Assert.Equal([Day(3)], RunStarts());
     }
 }

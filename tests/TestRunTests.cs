@@ -59,7 +59,7 @@ public class TestRunTests
     private class Refuse(string reason) : ITestNotification
     {
         public Task OnNestStarting(int nest, TestCancelEventArgs e) { e.SetCancel(reason); return Task.CompletedTask; }
-        public Task OnAllNestsStarting(TestCancelEventArgs e) => Task.CompletedTask;
+        public Task OnAllNestsStarting(TestCancelEventArgs e) { e.SetCancel(reason); return Task.CompletedTask; }
         public Task OnNestFinished(int nest, bool result) => Task.CompletedTask;
         public Task OnAllNestsFinished(bool result) => Task.CompletedTask;
     }
@@ -141,7 +141,7 @@ public class TestRunTests
     [Fact]
     public async Task A_notification_cancelling_the_start_shows_its_reason_and_sends_fail()
     {
-        Station(TestManagerMode.SingleNestDefault, 1, "Pass");
+        Station(TestManagerMode.SingleNestDefault, 2, "Pass");
         _tms.AddNotification(new Refuse("Door open"));
         Start(0);
         await WaitFor(() => _tms.GetSingleNestStatus(0) == "Door open");
@@ -150,6 +150,12 @@ public class TestRunTests
         Assert.Equal([Sig(FINISHED), Sig(FAIL)], _device.SentSignals);
         Assert.Equal("Initializing", _tms.GetSingleNestStatus(0));
         Assert.Equal((0, null), (_methods[0].Calls, _tms.TestManagers[0].LastRun));
+
+        // All nests: the all-nests finish, whichever nest's frame started it.
+        _tms.TestManagerMode = TestManagerMode.MultipleNest;
+        Start(1);
+        await WaitFor(() => _device.SentSignals.Count == 4);
+        Assert.Equal([Sig(FINISHED), Sig(FAIL)], _device.SentSignals.Skip(2));
     }
 
     [Fact]
@@ -272,6 +278,14 @@ public class TestRunTests
         machine.WriteMemory(8, [5u, 6u]);
         Assert.Equal((0, 1u), _device.MemoryWrites[0]);
         Assert.Equal([1u, 5u, 6u], [machine.ReadMemory(0), .. machine.ReadMemory(8, 2)]);
+
+        // With no state machine among the devices the machine has no device and reports it unconnected.
+        Assert.True(machine.IsConnected());
+        string devices = AppDataPath.GetFilename(DeviceServiceManager.DevicesFileName);
+        File.WriteAllText(devices, "[]");
+        DeviceServiceManager.Instance.Reload();
+        try { Assert.False(new StateMachineBase(_tms).IsConnected()); }
+        finally { File.Delete(devices); DeviceServiceManager.Instance.Reload(); }
     }
 
     [Fact]

@@ -73,8 +73,14 @@ namespace IDEA.TestExecutive.App.Notifications
         public async Task OnNestStarting(int nest, TestCancelEventArgs cancelEvent)
         {
             await _semaphore.WaitAsync();
-            await ExecuteDatabaseCleanup();
-            _semaphore.Release();
+            try
+            {
+                await ExecuteDatabaseCleanup();
+            }
+            finally
+            {
+                _semaphore.Release();
+            }
         }
 
         /// <summary>
@@ -132,8 +138,9 @@ namespace IDEA.TestExecutive.App.Notifications
                 return monthSubctracted >= lastModified;
             }catch(Exception ex)
             {
+                // An unreadable backup record counts as none, as a missing file does.
                 Log.Error(ex, "something broke");
-                return false;
+                return true;
             }
         }
 

@@ -79,6 +79,7 @@ namespace IDEA.TestExecutive.App.ScriptChanger
                             {
                                 throw new InvalidOperationException("Cannot resolve a panel because its selected model failed to load.");
                             }
+                            throw new InvalidOperationException("The selected model failed to load.");
                         }
 
                         this.BarcodeService.SetLoadedScript(res.Script);

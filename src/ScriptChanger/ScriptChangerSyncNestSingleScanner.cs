@@ -119,9 +119,14 @@ public class ScriptChangerSyncNestSingleScanner : ScriptChangerBase
 
             testManagerService.SetAllNestStatus(Properties.Resource.BarcodeChangingModel);
 
-            if (!await testManagerService.LoadScriptAsync(script, false, false) && requiresPanel)
+            if (!await testManagerService.LoadScriptAsync(script, false, false))
             {
-                throw new InvalidOperationException("Cannot resolve a panel because its selected model failed to load.");
+                if (requiresPanel)
+                {
+                    throw new InvalidOperationException("Cannot resolve a panel because its selected model failed to load.");
+                }
+                stateMachine.BarcodeNack();
+                throw new InvalidOperationException("The selected model failed to load.");
             }
 
             BarcodeService.SetLoadedScript(script);

@@ -3,6 +3,7 @@ using IDEA.CommonModels.Interfaces;
 using IDEA.Settings.Models;
 using IDEA.TestExecutive.DB;
 using IDEA.TestExecutive.DB.Services;
+using IDEA.TestExecutive.App.Utilities;
 using IDEA.Utilities;
 
 namespace IDEA.TestExecutive.App.Services;
@@ -53,13 +54,12 @@ public class LoginService : BindableBase
     public bool Login(IPasswordProvider? passwordProvider)
         => Login(UserName, passwordProvider is null ? string.Empty : SecurePasswordDecoder.ToUnsecureString(passwordProvider.Password));
 
-    /// <summary>Logs in when the SHA-1 hex of the password matches the stored one.</summary>
+    /// <summary>Logs in when the password matches the stored hash (<see cref="PasswordHash" />).</summary>
     public bool Login(string userName, string password)
     {
-        var hash = (password ?? string.Empty).GetSHA1Password().ByteArrayToHexString(false);
         using var database = new TEDatabaseService();
         var user = database.Users.FirstOrDefault(u => u.Name == userName);
-        if (user is null || !string.Equals(user.Password, hash, StringComparison.OrdinalIgnoreCase)
+        if (user is null || !PasswordHash.Verify(password ?? string.Empty, user.Password)
                          || user.AccessLevel == WorkerUserLevel.Disabled)
         {
             Log.Warning("Login refused for {User}", userName);

@@ -168,23 +168,32 @@ public class ScriptLoaderService : BindableBase
 
         SetIsPinned(state);
         
-        // The database read and the collection load run off the calling thread. The filter handler
-        // is attached there as well, after the items are loaded.
-        await Task.Run(() =>
+        try
         {
-            using var ted = new TEDatabaseService();
-            
-            var items = ted.GetExistingScripts(false);
+            // The database read and the collection load run off the calling thread. The filter handler
+            // is attached there as well, after the items are loaded.
+            await Task.Run(() =>
+            {
+                using var ted = new TEDatabaseService();
 
-            ItemCollection.LoadCollection(items, null, null);
-            ItemCollection.SetFilterHandler(CustomFilter);
-        });
+                var items = ted.GetExistingScripts(false);
 
-        // Runs after the await, so it resumes on the calling context and sorts the loaded items by
-        // Script.Name ascending.
-        ItemCollection.AddSortDescription(new SortDescription(nameof(Script.Name), ListSortDirection.Ascending));
+                ItemCollection.LoadCollection(items, null, null);
+                ItemCollection.SetFilterHandler(CustomFilter);
+            });
 
-        IsBusy = false;
+            // Runs after the await, so it resumes on the calling context and sorts the loaded items by
+            // Script.Name ascending.
+            ItemCollection.AddSortDescription(new SortDescription(nameof(Script.Name), ListSortDirection.Ascending));
+        }
+        catch (Exception e)
+        {
+            Serilog.Log.Error(e, "Unable to list the scripts");
+        }
+        finally
+        {
+            IsBusy = false;
+        }
     }
 
     public void SetIsPinned(bool state)

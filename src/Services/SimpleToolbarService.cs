@@ -80,7 +80,9 @@ namespace IDEA.TestExecutive.App.Services
 
                 // A new process is started either way. This count only decides whether to wait
                 // five seconds below.
-                int processesCount = Process.GetProcessesByName(ScriptEditorProcessName).Length;
+                Process[] running = Process.GetProcessesByName(ScriptEditorProcessName);
+                int processesCount = running.Length;
+                foreach (Process runningProcess in running) runningProcess.Dispose();
                 if (processesCount > 0)
                 {
                     Log.Verbose("Script Editor already opened");
@@ -91,9 +93,10 @@ namespace IDEA.TestExecutive.App.Services
                 // Raised right after IsBusy is set so bound controls re-query CanExecute while the
                 // launch is in progress.
                 OpenScriptEditorCommand.RaiseCanExecuteChanged();
+                OpenVisionEditorCommand.RaiseCanExecuteChanged();
                 
                 int? id = testManagerService.LoadedScript?.Id;
-                Process process = new Process();
+                using Process process = new Process();
                 
                 process.StartInfo.FileName = SettingsManager.Instance.ScriptEditorPath;
                 Log.Verbose("Opening script editor at path: {Path}", process.StartInfo.FileName);
@@ -136,6 +139,7 @@ namespace IDEA.TestExecutive.App.Services
                 // Cleared in finally so IsBusy is reset whether the launch succeeds or throws.
                 IsBusy = false;
                 OpenScriptEditorCommand.RaiseCanExecuteChanged();
+                OpenVisionEditorCommand.RaiseCanExecuteChanged();
             }
         }
 
@@ -147,7 +151,7 @@ namespace IDEA.TestExecutive.App.Services
         {
             try
             {
-                Process process = new Process();
+                using Process process = new Process();
                 process.StartInfo.FileName = SettingsManager.Instance.TestRunExplorerPath;
                 Log.Verbose("Opening explorer at path: {Path}", process.StartInfo.FileName);
                 
@@ -169,12 +173,15 @@ namespace IDEA.TestExecutive.App.Services
         {
             IsBusy = true;
             OpenVisionEditorCommand.RaiseCanExecuteChanged();
+            OpenScriptEditorCommand.RaiseCanExecuteChanged();
 
             try
             {
-                bool isAlreadyOpened = Process.GetProcessesByName(VisionEditorProcessName).Length > 0;
+                Process[] running = Process.GetProcessesByName(VisionEditorProcessName);
+                bool isAlreadyOpened = running.Length > 0;
+                foreach (Process runningProcess in running) runningProcess.Dispose();
                 
-                Process process = new Process();
+                using Process process = new Process();
                 
                 process.StartInfo.FileName = SettingsManager.Instance.VisionEditorPath;
                 Log.Verbose("Opening vision editor at path: {Path}", process.StartInfo.FileName);
@@ -193,6 +200,7 @@ namespace IDEA.TestExecutive.App.Services
             {
                 IsBusy = false;
                 OpenVisionEditorCommand.RaiseCanExecuteChanged();
+                OpenScriptEditorCommand.RaiseCanExecuteChanged();
             }
         }
 

@@ -150,7 +150,7 @@ public class StateMachineBase : BindableBase, IStateMachine
     public void Reinitialize() { SendSignal(SMBaseSignals.REINIT); }
     public void Kill() { SendSignal(SMBaseSignals.KILL); }
     public virtual void Shutdown() { SendSignal(SMBaseSignals.SHUTDOWN); }
-    public virtual bool IsConnected() { return Device.IsConnected; }
+    public virtual bool IsConnected() { return Device?.IsConnected ?? false; }
     public bool Ready() { return SendSignal(SMBaseSignals.READY); }    /*SM System level signals*/
     public virtual void SendAbort() { SendSignal(SMBaseSignals.ABORT); }
     public virtual void SendContinue() { SendSignal(SMBaseSignals.CONTINUE); }

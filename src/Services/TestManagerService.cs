@@ -458,7 +458,8 @@ namespace IDEA.TestExecutive.App.Services
                 Serilog.Log.Error("Test was canceled for nest {Nest}", nest);
                 await NotifySequenceCancelledNestAsync(nest, cancelEvent.Description);
 
-                stateMachine?.TestFinishedInNest(false, (byte)nest);
+                if (isAllNests) stateMachine?.TestFinished(false);
+                else stateMachine?.TestFinishedInNest(false, (byte)nest);
                 return;
             }
 
@@ -672,8 +673,8 @@ namespace IDEA.TestExecutive.App.Services
                 switch (operation)
                 {
                     case ScriptOperation.Start:
-                        finished = await Task.Run(manager.StartOrContinueRun);
                         SetLightingThemeNest(ChromaPresetType.Running, index);
+                        finished = await Task.Run(manager.StartOrContinueRun);
                         break;
                     case ScriptOperation.Debug:
                         await Task.Run(manager.DebugScript);

@@ -47,12 +47,12 @@ public static class TestRunSqlUtilities
   private static string GetTestRunDatetimedDeletionScript(DateTime startTime, DateTime? endTime)
   {
     var sb = new StringBuilder();
-    // Deletes rows whose Test_start is earlier than startTime; with an endTime, a row also needs
-    // Test_start later than endTime, so rows match only when endTime precedes startTime.
+    // Deletes rows whose Test_start is earlier than startTime; with an endTime, also rows whose
+    // Test_start is later than endTime, so only the runs between the two are kept.
     sb.Append($"DELETE FROM `{_testRunTableName}` WHERE `Test_start` < '{startTime.ToString("yyyy-MM-dd HH:mm:ss")}'");
     if (endTime.HasValue)
     {
-      sb.Append($" AND `Test_start` > '{endTime.Value.ToString("yyyy-MM-dd HH:mm:ss")}'");
+      sb.Append($" OR `Test_start` > '{endTime.Value.ToString("yyyy-MM-dd HH:mm:ss")}'");
     }
 
     sb.Append(';');

@@ -2,8 +2,8 @@
  * Prepares the scanner settings page. LoadDataTask makes sure the barcode settings and their
  * parser dictionary exist, exposes the shared settings object, lists scanner descriptors ordered
  * by id, turns each dictionary entry into an editable key/regex wrapper, and collects serial port
- * names off the UI thread. SaveDataTask writes the wrappers back into the dictionary by key, so it
- * relies on LoadDataTask having filled Parsers first.
+ * names off the UI thread. SaveDataTask empties the dictionary and writes the wrappers back into it
+ * by key, so it relies on LoadDataTask having filled Parsers first.
  */
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -28,7 +28,13 @@ public class BarcodeSettingsViewModel : SettingsViewModelBase
 
     public BarcodeSettings BarcodeSettings { get; set; }
 
-    public ObservableCollection<string> COMPorts { get; set; }
+    private ObservableCollection<string> _comPorts;
+
+    public ObservableCollection<string> COMPorts
+    {
+        get { return _comPorts; }
+        set { SetProperty(ref _comPorts, value); }
+    }
 
     public ObservableCollection<ScannerDescriptor> Scanners
     {
@@ -76,6 +82,8 @@ public class BarcodeSettingsViewModel : SettingsViewModelBase
 
     public override Task SaveDataTask()
     {
+        // The rows replace the dictionary, so a deleted or renamed key is dropped.
+        SettingsManager.Instance.BarcodeSettings.ParsersDic.Clear();
         foreach(RegexWrapper wrapper in Parsers)
         {
             // The indexer adds new keys and overwrites existing ones, so if two wrappers share a

@@ -17,6 +17,8 @@ namespace IDEA.TestExecutive.App.ViewModels;
 public class LightingSettingsBaseViewModel<TDescriptor> : SettingsViewModelBase
 {
     private readonly HardwareDeviceType deviceType;
+    private ObservableCollection<string> _comPorts;
+    private ObservableCollection<ChromaFXType> _chromaFxTypes;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="LightingSettingsBaseViewModel{TDescriptor}"/> class.
@@ -37,12 +39,20 @@ public class LightingSettingsBaseViewModel<TDescriptor> : SettingsViewModelBase
     /// <summary>
     /// Gets or sets the collection of available COM ports.
     /// </summary>
-    public ObservableCollection<string> COMPorts { get; set; }
+    public ObservableCollection<string> COMPorts
+    {
+        get { return _comPorts; }
+        set { SetProperty(ref _comPorts, value); }
+    }
 
     /// <summary>
     /// Gets or sets the collection of selectable ChromaFX types.
     /// </summary>
-    public ObservableCollection<ChromaFXType> ChromaFxTypes { get; set; }
+    public ObservableCollection<ChromaFXType> ChromaFxTypes
+    {
+        get { return _chromaFxTypes; }
+        set { SetProperty(ref _chromaFxTypes, value); }
+    }
 
     /// <summary>
     /// Gets or sets the collection of devices associated with the hardware test system.

@@ -60,9 +60,9 @@ public sealed class PanelDebuggerViewModel : BindableBase, IDisposable
             if (_activeTarget == null || _manager?.IsSelectedDebug != true ||
                 _manager.Status != ScriptRunnerStatus.Paused) return false;
             var actual = _manager.Panel?.ExecutionId;
-            // First step starts with an empty execution. Once SP/SR returns a
+            // A paused panel with no execution yet cannot be stepped. Once SP/SR returns a
             // GUID, the same selected-test run must never be restarted.
-            return actual == _executionId;
+            return actual.HasValue && actual == _executionId;
         }
     }
 

@@ -11,6 +11,7 @@ using IDEA.Settings.Models;
 using IDEA.TestExecutive.App.Models;
 using IDEA.TestExecutive.App.Properties;
 using IDEA.TestExecutive.App.Services;
+using IDEA.TestExecutive.App.Utilities;
 using IDEA.TestExecutive.DB;
 using IDEA.TestExecutive.DB.Services;
 using IDEA.UI.Wpf.Interfaces;
@@ -218,9 +219,7 @@ public class UserSettingsViewModel : SettingsViewModelBase
             return;
         }
 
-        byte[] sha1 = passwords.FirstOrDefault().GetSHA1Password();
-
-        EditingUser.Password = sha1.ByteArrayToHexString(false);
+        EditingUser.Password = PasswordHash.Create(passwords.FirstOrDefault());
 
         IsChangingPassword = false;
 
@@ -287,7 +286,7 @@ public class UserSettingsViewModel : SettingsViewModelBase
             TEUser user = Context.CreateUser(
                 "user",
                 // Default password 12345678. 
-                "12345678".GetSHA1Password().ByteArrayToHexString(false),
+                PasswordHash.Create("12345678"),
                 WorkerUserLevel.OPERATOR);
 
             Users.Add(user);

@@ -36,6 +36,7 @@ namespace Prism.Ioc
         IContainerRegistry RegisterInstance(Type type, object instance);
         IContainerRegistry RegisterInstance(Type type, object instance, string name);
         IContainerRegistry RegisterSingleton(Type from, Type to);
+        IContainerRegistry RegisterSingleton(Type type, Func<IContainerProvider, object> factoryMethod);
         IContainerRegistry Register(Type from, Type to);
         IContainerRegistry Register(Type from, Type to, string name);
     }
@@ -44,16 +45,17 @@ namespace Prism.Ioc
 
     /// <summary>
     /// A small container: constructor injection through the public constructor with the most parameters that it
-    /// can all supply; unregistered concrete classes resolve as new instances; one singleton per implementation type,
-    /// whichever service types it is registered under. It registers itself as its own provider and registry, and, as a
-    /// Prism application does before its modules, the region manager and the dialog service.
+    /// can all supply; unregistered concrete classes resolve as new instances; one singleton per registration, as in
+    /// Prism's containers, so two registrations of one class hold two instances. It registers itself as its own
+    /// provider and registry, and, as a Prism application does before its modules, the region manager and the dialog
+    /// service.
     /// </summary>
     public class SimpleContainer : IContainerExtension
     {
-        private sealed record Registration(Type Implementation, bool Singleton, object? Instance);
+        private sealed record Registration(Type Implementation, bool Singleton, object? Instance, Func<IContainerProvider, object>? Factory = null);
 
         private readonly Dictionary<(Type, string), Registration> _registrations = new();
-        private readonly Dictionary<Type, object> _singletons = new();
+        private readonly Dictionary<(Type, string), object> _singletons = new();
         private readonly HashSet<Type> _creating = new();
         private readonly object _lock = new();
 
@@ -71,6 +73,9 @@ namespace Prism.Ioc
             => Add(type, name, new Registration(instance.GetType(), true, instance));
 
         public IContainerRegistry RegisterSingleton(Type from, Type to) => Add(from, "", new Registration(to, true, null));
+
+        public IContainerRegistry RegisterSingleton(Type type, Func<IContainerProvider, object> factoryMethod)
+            => Add(type, "", new Registration(type, true, null, factoryMethod));
 
         public IContainerRegistry Register(Type from, Type to) => Register(from, to, "");
 
@@ -93,8 +98,8 @@ namespace Prism.Ioc
                 {
                     if (registration.Instance is not null) return registration.Instance;
                     if (!registration.Singleton) return Create(registration.Implementation);
-                    if (!_singletons.TryGetValue(registration.Implementation, out var singleton))
-                        _singletons[registration.Implementation] = singleton = Create(registration.Implementation);
+                    if (!_singletons.TryGetValue((type, name), out var singleton))
+                        _singletons[(type, name)] = singleton = registration.Factory?.Invoke(this) ?? Create(registration.Implementation);
                     return singleton;
                 }
                 if (name.Length == 0 && IsConstructible(type)) return Create(type);
@@ -172,6 +177,9 @@ namespace Prism.Ioc
 
         public static IContainerRegistry RegisterSingleton<TFrom, TTo>(this IContainerRegistry registry) where TTo : TFrom
             => registry.RegisterSingleton(typeof(TFrom), typeof(TTo));
+
+        public static IContainerRegistry RegisterSingleton<T>(this IContainerRegistry registry, Func<IContainerProvider, object> factoryMethod)
+            => registry.RegisterSingleton(typeof(T), factoryMethod);
 
         public static IContainerRegistry RegisterInstance<T>(this IContainerRegistry registry, T instance) where T : notnull
             => registry.RegisterInstance(typeof(T), instance);
