@@ -164,31 +164,31 @@ public class StateMachineBase : BindableBase, IStateMachine
         try
         {
             var signal16 = (data[3] << 8) | data[4];
-            byte unitIndex = data[5];
+            byte nest = data[5];
 
             if (!SignalDictionary.TryGetValue(signal16, out var signalEntry) &&
                 !Enum.IsDefined((SMBaseSignals)signal16))
             {
                 Log.Error("SM UnknownSignal: 0x{Signal}", signal16.ToString("X4"));
-                EventUnknownSignal?.Invoke(this, unitIndex, (uint)signal16);
+                EventUnknownSignal?.Invoke(this, nest, (uint)signal16);
                 return;
             }
 
-            var sGetLocalizedDescription = signalEntry?.GetLocalizedDescription(System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
+            var localizedDescription = signalEntry?.GetLocalizedDescription(System.Globalization.CultureInfo.DefaultThreadCurrentCulture);
             var signalToPrint = Enum.GetName(typeof(SMBaseSignals), signal16);
             if (string.IsNullOrEmpty(signalToPrint))
             {
                 signalToPrint = $"0x{signal16:X4}";
             }
 
-            if (!string.IsNullOrEmpty(sGetLocalizedDescription))
+            if (!string.IsNullOrEmpty(localizedDescription))
             {
-                TestManagerService.SetSingleNestStatus(unitIndex, sGetLocalizedDescription);
+                TestManagerService.SetSingleNestStatus(nest, localizedDescription);
             }
             
-            UserProcess((uint)signal16, unitIndex);
+            UserProcess((uint)signal16, nest);
 
-            Log.Verbose("Signal: {SignalToPrint} was processed with message-> \"{Strmsg}\" for nest: {Nest}", signalToPrint, sGetLocalizedDescription, unitIndex);
+            Log.Verbose("Signal: {SignalToPrint} was processed with message-> \"{Strmsg}\" for nest: {Nest}", signalToPrint, localizedDescription, nest);
         }
         catch (Exception exception)
         {
@@ -333,8 +333,7 @@ public class StateMachineBase : BindableBase, IStateMachine
     {
         try
         {
-            var memoryValue = Device.ReadMemory(address);
-            return memoryValue;
+            return Device.ReadMemory(address);
         }
         catch(Exception ex)
         {
@@ -348,8 +347,7 @@ public class StateMachineBase : BindableBase, IStateMachine
     {
         try
         {
-            var memoryValue = Device.ReadMemory(address, length);
-            return memoryValue;
+            return Device.ReadMemory(address, length);
         }
         catch (Exception ex)
         {

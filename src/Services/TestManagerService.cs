@@ -78,7 +78,7 @@ namespace IDEA.TestExecutive.App.Services
                 return;
             }
 
-            var tester = GetTesterDefinitionFromSetttings();
+            var tester = GetTesterDefinitionFromSettings();
             _completionMetadata.TryAdd((manager.CurrentExecutionId, manager.Nest),
                 new PanelUploadMetadata(manager.Nest, manager.ScriptToRun.Name,
                     new CommonModels.TestRuns.Panel.PanelTester(tester.Name, tester.SerialNumber, tester.ProductionLine)));
@@ -463,8 +463,7 @@ namespace IDEA.TestExecutive.App.Services
                 return;
             }
 
-            var legacy = TestManagerMode;
-            if (legacy is TestManagerMode.SingleNestDefault or TestManagerMode.SingleNestIndividualTestStand)
+            if (TestManagerMode is TestManagerMode.SingleNestDefault or TestManagerMode.SingleNestIndividualTestStand)
             {
                 await StartNestAsync(nest, stateMachine);
                 return;
@@ -838,7 +837,7 @@ namespace IDEA.TestExecutive.App.Services
         [Obsolete("Finished results are delivered through manager completion events; mutable queue injection is unsupported.")]
         public void UploadResultTasks() => throw new NotSupportedException("Use finished-result completion and recovery.");
 
-        private static ITesterDefinition GetTesterDefinitionFromSetttings()
+        private static ITesterDefinition GetTesterDefinitionFromSettings()
         {
             var settings = SettingsManager.Instance.TesterSettings;
             settings ??= new TesterSettings();
@@ -920,8 +919,8 @@ namespace IDEA.TestExecutive.App.Services
                 return;
             }
 
-            var allownest = _isSharedLighting || TestManagerMode is not TestManagerMode.SingleNestDefault;
-            SetLightingUnitRemoved(allownest ? 0 : nest);
+            var useSharedLighting = _isSharedLighting || TestManagerMode is not TestManagerMode.SingleNestDefault;
+            SetLightingUnitRemoved(useSharedLighting ? 0 : nest);
             TestManagers[nest].SetStatusAndProgress(ScriptRunnerStatus.Ready, 0);
             TestManagers[nest].SerialCode = string.Empty;
         }
@@ -1183,7 +1182,7 @@ namespace IDEA.TestExecutive.App.Services
                 await manager.PrepareNewRunAsync(true,
                     SettingsManager.Instance.KeepIsExpandedData);
             }
-            var tester = GetTesterDefinitionFromSetttings();
+            var tester = GetTesterDefinitionFromSettings();
             PanelTester frozenTester = new(tester.Name, tester.SerialNumber, tester.ProductionLine);
             var metadata = contributors.Select(manager => new PanelUploadMetadata(manager.Nest,
                 manager.ScriptToRun.Name, frozenTester)).ToArray();
@@ -1553,8 +1552,8 @@ namespace IDEA.TestExecutive.App.Services
                 .SingleOrDefault(item => SameDebugTarget(item, target)) ??
                 throw new InvalidOperationException(
                     "The selected VirtualNest assignment no longer exists. Select a current assignment.");
-            var support = ResolveDebugAssignments(target.Nest, unitCount);
-            _selectedDebugSources[target.Nest] = (unitCount, support);
+            var debugSource = ResolveDebugAssignments(target.Nest, unitCount);
+            _selectedDebugSources[target.Nest] = (unitCount, debugSource);
             IsBusy = true;
             try
             {
@@ -1591,9 +1590,9 @@ namespace IDEA.TestExecutive.App.Services
                 scan.ExecutionId != executionId)
                 throw new InvalidOperationException("The selected debug session changed.");
             var currentUnit = scan.Units.Single();
-            var portion = scan.Configuration.Assignments.Single();
-            if (!SameDebugTarget(new PanelDebugTarget(scan.ScriptId, portion.Nest, currentUnit.UnitIndex,
-                currentUnit.VirtualNestIndex, portion.Portion, currentUnit.SerialCode), target))
+            var assignment = scan.Configuration.Assignments.Single();
+            if (!SameDebugTarget(new PanelDebugTarget(scan.ScriptId, assignment.Nest, currentUnit.UnitIndex,
+                currentUnit.VirtualNestIndex, assignment.Portion, currentUnit.SerialCode), target))
                 throw new InvalidOperationException("The selected VirtualNest assignment changed.");
             manager.ControlSelectedDebug(executionId, target.VirtualNestIndex, operation);
         }
