@@ -130,12 +130,10 @@ namespace IDEA.TestExecutive.App.Notifications
             try
             {
                 DateTime lastModified = GetLatestWriteDate();
-                DateTime monthsAgo = DateTime.Now;
-
-                DateTime monthSubctracted = monthsAgo.AddMonths(-monthInterval);
+                DateTime cutoff = DateTime.Now.AddMonths(-monthInterval);
 
                 //Check to see if it is time to try it again
-                return monthSubctracted >= lastModified;
+                return cutoff >= lastModified;
             }catch(Exception ex)
             {
                 // An unreadable backup record counts as none, as a missing file does.

@@ -26,7 +26,7 @@ public class ScriptChangerSyncNestMultiScanner : ScriptChangerBase
 
     protected virtual async Task<ScriptChangerResult> ProcessBarcodeRead(IStateMachine stateMachine, ITestManagerService testManagerService, int nest)
     {
-        ScriptChangerResult scans = new();
+        ScriptChangerResult result = new();
         List<ScanResult> reads = [];
         var changeModel = false;
         var requiresPanel = false;
@@ -52,7 +52,7 @@ public class ScriptChangerSyncNestMultiScanner : ScriptChangerBase
             while (reading)
             {
                 res = await BarcodeService.ReadBarcodeAsync(scannerIdx, GetBarcodeConfiguration());
-                scans.Result = res.BarcodeResult;
+                result.Result = res.BarcodeResult;
 
                 switch (res.BarcodeResult)
                 {
@@ -82,8 +82,8 @@ public class ScriptChangerSyncNestMultiScanner : ScriptChangerBase
             {
                 stateMachine.BarcodeNack();
                 Serilog.Log.Error("Duplicated barcode detected.");
-                scans.Result = BarcodeResult.DuplicateBarcode;
-                return scans;
+                result.Result = BarcodeResult.DuplicateBarcode;
+                return result;
             }
 
             previousReads.Add(res.RawBarcode);
@@ -104,9 +104,9 @@ public class ScriptChangerSyncNestMultiScanner : ScriptChangerBase
         }
 
         await CheckForChangeModel(stateMachine, testManagerService, changeModel, script, oldStatus, requiresPanel);
-        scans = CreateBatchScanResult(reads, testManagerService);
+        result = CreateBatchScanResult(reads, testManagerService);
         stateMachine.BarcodeAck();
-        return scans;
+        return result;
     }
 
     public override async Task<ScriptChangerResult> ReadBarcode(IStateMachine stateMachine, ITestManagerService testManagerService, int nest)

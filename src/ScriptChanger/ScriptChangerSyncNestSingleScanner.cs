@@ -24,7 +24,7 @@ public class ScriptChangerSyncNestSingleScanner : ScriptChangerBase
 
     public override async Task<ScriptChangerResult> ReadBarcode(IStateMachine stateMachine, ITestManagerService testManagerService, int nest)
     {
-        ScriptChangerResult scans = new();
+        ScriptChangerResult result = new();
         List<ScanResult> reads = [];
         var changeModel = false;
         var requiresPanel = false;
@@ -47,7 +47,7 @@ public class ScriptChangerSyncNestSingleScanner : ScriptChangerBase
             while (reading)
             {
                 res = await BarcodeService.ReadBarcodeAsync(0, GetBarcodeConfiguration());
-                scans.Result = res.BarcodeResult;
+                result.Result = res.BarcodeResult;
 
                 switch (res.BarcodeResult)
                 {
@@ -77,8 +77,8 @@ public class ScriptChangerSyncNestSingleScanner : ScriptChangerBase
             {
                 stateMachine.BarcodeNack();
                 Serilog.Log.Error("Duplicated barcode detected.");
-                scans.Result = BarcodeResult.DuplicateBarcode;
-                return scans;
+                result.Result = BarcodeResult.DuplicateBarcode;
+                return result;
             }
 
             previousReads.Add(res.RawBarcode);
@@ -99,9 +99,9 @@ public class ScriptChangerSyncNestSingleScanner : ScriptChangerBase
         }
 
         await CheckForChangeModel(stateMachine, testManagerService, changeModel, script, oldStatus, requiresPanel);
-        scans = CreateBatchScanResult(reads, testManagerService);
+        result = CreateBatchScanResult(reads, testManagerService);
         stateMachine.BarcodeAck();
-        return scans;
+        return result;
     }
 
     /// <summary>

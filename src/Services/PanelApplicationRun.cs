@@ -35,7 +35,7 @@ namespace IDEA.TestExecutive.App.Services
             this.managers = System.Array.AsReadOnly(managers.ToArray());
             Metadata = System.Array.AsReadOnly(metadata.ToArray());
             Coordinator = new PanelExecutionCoordinator(scan);
-            var started = new System.Collections.Generic.List<TestManager>();
+            var startedManagers = new System.Collections.Generic.List<TestManager>();
             try
             {
                 foreach (var manager in this.managers)
@@ -45,13 +45,13 @@ namespace IDEA.TestExecutive.App.Services
                 foreach (var manager in this.managers)
                 {
                     manager.BeginPanel(scan, planFactory(manager), Coordinator);
-                    started.Add(manager);
+                    startedManagers.Add(manager);
                 }
                 ValidateCoverage(scan, managers);
             }
             catch
             {
-                foreach (var manager in started)
+                foreach (var manager in startedManagers)
                 {
                     manager.ResetPanel();
                 }

@@ -57,12 +57,12 @@ public class TesterStatusService : BindableBase
     public TesterStatusService()
     {
         _entryAssembly = System.Reflection.Assembly.GetEntryAssembly();
-        LoadActivetime();
+        LoadActiveTime();
         LoadStationData();
         LoadAppVersion(_entryAssembly);
     }
 
-    private void LoadActivetime()
+    private void LoadActiveTime()
     {
         AppStartTime = Process.GetCurrentProcess().StartTime;
 

@@ -21,7 +21,7 @@ public class BackupSettingsViewModel : SettingsViewModelBase
     /// Number of months between backups, kept in step with MonthInterval.
     /// </summary>
     private int _months;
-    private string _SQLPath;
+    private string _sqlDumpPath;
     private string _SQLExePath;
 
     public BackupSettingsViewModel(SettingsService settingsService) : base(Resource.AutoBackupShort, settingsService)
@@ -49,8 +49,8 @@ public class BackupSettingsViewModel : SettingsViewModelBase
 
     public string SQLDumpPath
     {
-        get => _SQLPath;
-        set => SetProperty(ref _SQLPath, value);
+        get => _sqlDumpPath;
+        set => SetProperty(ref _sqlDumpPath, value);
     }
 
     public string SQLExePath

@@ -31,9 +31,7 @@ namespace IDEA.TestExecutive.App.ViewModels
             // Emptied first so GetDevices returns no devices while the enumeration is still in
             // progress, instead of the previous list.
             _deviceList = [];
-            IEnumerable<IDevice> tempDevices =
-                await Task.Run(() => DeviceServiceManager.Instance.GetDeviceEnumerator());
-            _deviceList = tempDevices;
+            _deviceList = await Task.Run(() => DeviceServiceManager.Instance.GetDeviceEnumerator());
             DeviceGroups.Clear();
             // GroupBy keeps the order in which each type first appears, and both numbers are
             // 1-based: devices A (type X), B (type Y), C (type X) give group X with Index 1, Count
@@ -55,7 +53,7 @@ namespace IDEA.TestExecutive.App.ViewModels
             return _deviceList;
         }
 
-        private ObservableCollection<DeviceTypeGroup> _devices2;
-        public ObservableCollection<DeviceTypeGroup> DeviceGroups { get => _devices2; set => SetProperty(ref _devices2, value); }
+        private ObservableCollection<DeviceTypeGroup> _deviceGroups;
+        public ObservableCollection<DeviceTypeGroup> DeviceGroups { get => _deviceGroups; set => SetProperty(ref _deviceGroups, value); }
     }
 }

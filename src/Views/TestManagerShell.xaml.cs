@@ -11,7 +11,7 @@ namespace IDEA.TestExecutive.App.Views
     {
         public static readonly DependencyProperty UserInterfaceVersionProperty = DependencyProperty.Register(
             "UserInterfaceVersion", typeof(UserInterfaceVersion), typeof(TestManagerShell),
-            new FrameworkPropertyMetadata(UserInterfaceVersion.UIVersion2024, OnValueChangedz), ValidateUserInterfaceProperty);
+            new FrameworkPropertyMetadata(UserInterfaceVersion.UIVersion2024, OnUserInterfaceVersionChanged), ValidateUserInterfaceProperty);
 
         private LoginService? LoginService;
 
@@ -24,7 +24,7 @@ namespace IDEA.TestExecutive.App.Views
 
         #region DPs
 
-        private static void OnValueChangedz(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnUserInterfaceVersionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is not TestManagerShell target)
             {
