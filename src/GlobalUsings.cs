@@ -1,4 +1,4 @@
-// The usings the first-commit files assume: WPF basics, Serilog, the settings manager, and the
+// Global usings: WPF basics, Serilog, the settings manager, and the
 // namespaces a Prism package adds as global usings when ImplicitUsings is on.
 global using System.Windows;
 global using System.Windows.Controls;

@@ -128,7 +128,7 @@ public class ScriptLoaderService : BindableBase
         
         Serilog.Log.Verbose("Assigning current script '{Name}' to barcode service", script.Name);
         
-        _barcodeService?.SetLoadedScript(script);
+        _barcodeService.SetLoadedScript(script);
     }
 
     private void RaiseOnScriptLoaded(Script script)

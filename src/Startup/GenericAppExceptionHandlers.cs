@@ -27,7 +27,7 @@ namespace IDEA.TestExecutive.App.Startup
         /// </summary>
         public static void OnUnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)
         {
-            Log.Fatal(e.Exception as Exception, "something very bad happened in UnobservedTaskException()");
+            Log.Fatal(e.Exception, "something very bad happened in UnobservedTaskException()");
             System.Windows.MessageBox.Show(e.Exception.ToString(), "Unhandled UnobservedTaskException");
         }
 

@@ -75,9 +75,7 @@ public class BarcodeSettingsViewModel : SettingsViewModelBase
 
         // Port enumeration runs on a pool thread, and the await resumes on the caller's context
         // before COMPorts is assigned.
-        ObservableCollection<string> collection = await Task.Run(() => new ObservableCollection<string>(SerialPort.GetPortNames()));
-
-        COMPorts = collection;
+        COMPorts = await Task.Run(() => new ObservableCollection<string>(SerialPort.GetPortNames()));
     }
 
     public override Task SaveDataTask()

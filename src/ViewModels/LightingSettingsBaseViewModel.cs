@@ -79,12 +79,10 @@ public class LightingSettingsBaseViewModel<TDescriptor> : SettingsViewModelBase
         Devices = new ObservableCollection<TDescriptor>(DeviceServiceManager.Instance.GetDeviceDescriptorsOrderedById(deviceType).Cast<TDescriptor>()!);
 
         // retrieve the COM ports
-        var comPortsTask = Task.Run(() => new ObservableCollection<string>(SerialPort.GetPortNames()));
-        COMPorts = await comPortsTask;
+        COMPorts = await Task.Run(() => new ObservableCollection<string>(SerialPort.GetPortNames()));
 
         // get the ChromaFX types.
-        var chromaTask = Task.Run(() => new ObservableCollection<ChromaFXType>(GetValidChromaTypes()));
-        ChromaFxTypes = await chromaTask;
+        ChromaFxTypes = await Task.Run(() => new ObservableCollection<ChromaFXType>(GetValidChromaTypes()));
     }
 
     /// <summary>

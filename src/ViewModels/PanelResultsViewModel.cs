@@ -74,8 +74,7 @@ public sealed class PanelResultsViewModel
 
     private void DiscardIncompletePanel(PanelApplicationRun run)
     {
-        string message = Resource.PanelIncompleteMessage;
-        if (_confirm(Resource.PanelIncompleteTitle, message) != ButtonResult.Yes) return;
+        if (_confirm(Resource.PanelIncompleteTitle, Resource.PanelIncompleteMessage) != ButtonResult.Yes) return;
         _managers.DiscardPanel(run.Scan.ExecutionId);
     }
 
@@ -84,8 +83,7 @@ public sealed class PanelResultsViewModel
         if (!delivery.ReportUncertain || delivery.Error is null)
             return true;
 
-        string message = Resource.PanelReportMessage;
-        var result = _confirm(Resource.PanelReportTitle, message);
+        var result = _confirm(Resource.PanelReportTitle, Resource.PanelReportMessage);
         if (result != ButtonResult.Yes && result != ButtonResult.No)
             return false;
         await delivery.ResolveReportAsync(
@@ -120,7 +118,6 @@ public sealed class PanelResultsViewModel
             return false;
         }
 
-        string message = Resource.PanelCloseMessage;
-        return _confirm(Resource.PanelUnresolvedTitle, message) == ButtonResult.Yes;
+        return _confirm(Resource.PanelUnresolvedTitle, Resource.PanelCloseMessage) == ButtonResult.Yes;
     }
 }

@@ -141,7 +141,7 @@ public class TesterAsyncNestViewModel : NestViewModelBase
         .Resolve<Prism.Dialogs.IDialogService>()
         .Show
         (
-          "NestDebugOptions",
+          NestDebugOptionsViewModel.DialogName,
           parameters,
           _ => SetDebugOptionsOpen(false)
         );

@@ -210,8 +210,7 @@ public abstract class TesterMainWindowViewModel : BindableBase
     /// <param name="message">The confirmation message.</param>
     /// <returns>User's choice as <see cref="ButtonResult" />.</returns>
     private static ButtonResult ConfirmPanelAction(string title, string message) {
-        var container = ContainerLocator.Container;
-        return container
+        return ContainerLocator.Container
                .Resolve<DialogServiceWrapper>()
                .AskYesNoCancel(new DialogRaiseParameters(title, message))
                .ButtonResult;
@@ -223,8 +222,7 @@ public abstract class TesterMainWindowViewModel : BindableBase
     /// <param name="title">The dialog title.</param>
     /// <param name="message">The alert message.</param>
     private static void AlertPanelStatus(string title, string message) {
-        var container = ContainerLocator.Container;
-        container
+        ContainerLocator.Container
             .Resolve<DialogServiceWrapper>()
             .AlertUser(new DialogRaiseParameters(title, message));
     }
@@ -297,7 +295,7 @@ public abstract class TesterMainWindowViewModel : BindableBase
         Serilog.Log.Verbose("Navigate nests. Total count = {Count}", TestManagerService.TestManagers.Count);
         for (var i = 0; i < TestManagerService.TestManagers.Count; i++) {
             RegionManager.RequestNavigate("TestManagerNestRegion", "TesterAsyncNest", new NavigationParameters {
-                { "title", $"Nest" },
+                { "title", "Nest" },
                 { "Context", i },
                 { "docId", i + 1 },
             });

@@ -65,7 +65,7 @@ public interface IDialogService
     void Show(string name, IDialogParameters? parameters, Action<IDialogResult>? callback, bool modal);
 }
 
-public static class IDialogServiceCompatExtensions
+public static class IDialogServiceExtensions
 {
     /// <summary>Opens the dialog without waiting for it; the callback gets its result when it closes.</summary>
     public static void Show(this IDialogService dialogService, string name, IDialogParameters parameters, Action<IDialogResult> callback)
